@@ -1,0 +1,7 @@
+namespace ObveTec.Core.Ftp;
+
+public enum FtpEventKind { connect, login, loginFailed, upload, suspect, failed, disconnect, drop, phoneCheck, error }
+
+public enum FtpPortState { off, starting, busy, ok }
+
+public enum FtpRoute { lightroom, direct }

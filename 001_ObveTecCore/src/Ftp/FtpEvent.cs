@@ -1,0 +1,10 @@
+using System;
+
+namespace ObveTec.Core.Ftp;
+
+public enum FtpEventKind { Login, Upload, Download, Delete, Mkdir, Rename, LoginFail }
+
+/// <summary>
+/// As a record, events with equal time, IP, kind and detail compare equal.
+/// </summary>
+public sealed record FtpEvent(DateTime Time, string Ip, FtpEventKind Kind, string Detail);

@@ -1,0 +1,3 @@
+namespace ObveTec.Core;
+
+public enum PluginInstallKind { Installed, Updated, UpToDate, NotBundled, Failed }

@@ -1,0 +1,3 @@
+namespace ObveTec.Core.Preflight;
+
+public enum PfLevel { ok, warn, bad, info }

@@ -1,0 +1,3 @@
+namespace ObveTec.Core.Runtime;
+
+public enum BannerLevel { ok, warn, bad }

@@ -1,0 +1,3 @@
+namespace ObveTec.Core.Uploader;
+
+public enum Outcome { Uploaded, AlreadyThere, Skipped, Failed }
