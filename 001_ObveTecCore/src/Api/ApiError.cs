@@ -1,23 +1,6 @@
 namespace ObveTec.Core.Api;
 
 /// <summary>
-/// Any member without its own arm in Thai gets the generic fallback message. Today that is only
-/// unknown.
-/// </summary>
-public enum ApiCode
-{
-    unauthorized, too_many, forbidden, studio_paused,
-    studio_closing, studio_blocked, studio_suspended,
-    not_found, method_not_allowed, in_trash, deleted_file,
-    conflict, sweep_started, no_full, closed, quota_jobs, quota_bytes, too_large, in_use,
-    not_jpeg, bad_md5, bad_request, bad_version, bad_folder, bad_name, length_required,
-    captive, offline, timeout, server_error, unknown,
-    device_limit, device_revoked, device_required,
-    retention_limit,   // มัดอายุให้ไม่เกิน retention_days ของ studio (L-RETENTION-MAX)
-    terms_required,    // กด accept ข้อตกลง (L-TERMS-UI/CLIENT-ACCEPT)
-}
-
-/// <summary>
 /// Status and Raw are fixed at construction. Code and the detail fields can be filled in
 /// afterwards.
 /// </summary>

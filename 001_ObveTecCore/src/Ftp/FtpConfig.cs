@@ -1,8 +1,5 @@
 namespace ObveTec.Core.Ftp;
 
-/// <summary>Where a finished camera photo goes.</summary>
-public enum FtpRoute { lightroom, watch, both }
-
 /// <summary>Everything the service needs, injected — it owns no config file of its own.</summary>
 public sealed class FtpConfig
 {

@@ -2,8 +2,6 @@ using System;
 
 namespace ObveTec.Core.Ftp;
 
-public enum FtpEventKind { Login, Upload, Download, Delete, Mkdir, Rename, LoginFail }
-
 /// <summary>
 /// As a record, events with equal time, IP, kind and detail compare equal.
 /// </summary>

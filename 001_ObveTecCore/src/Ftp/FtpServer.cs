@@ -394,7 +394,7 @@ public sealed class FtpServer
 
     /// <summary>โฟลเดอร์งาน (ชื่อตาม FtpPlan)</summary>
     public string JobFolder => FtpPlan.JobFolder(cfg.Job());
-    private string DestDir() => cfg.Route() != FtpRoute.Inbox ? System.IO.Path.Combine(cfg.OutDir(), JobFolder) : cfg.InboxDir();
+    private string DestDir() => cfg.Route() != FtpRoute.lightroom ? System.IO.Path.Combine(cfg.OutDir(), JobFolder) : cfg.InboxDir();
 
     /// <summary>ไฟล์ชั่วคราว (ขึ้นต้นด้วยจุด) ในโฟลเดอร์ปลายทาง</summary>
     internal string TempPath(string name)
@@ -471,7 +471,7 @@ public sealed class FtpServer
         }
 
         var route = cfg.Route();
-        if (route == FtpRoute.Inbox)
+        if (route == FtpRoute.lightroom)
         {
             var dir = cfg.InboxDir();
             string final;
@@ -617,7 +617,7 @@ public sealed class FtpServer
     public void Recount()
     {
         // Only the inbox route counts files; on other routes Pending tracks queued resizes.
-        if (cfg.Route() != FtpRoute.Inbox) return;
+        if (cfg.Route() != FtpRoute.lightroom) return;
         int n = 0;
         // Entries starting with '.' or '_' are temps and side folders, not waiting photos.
         try { n = System.IO.Directory.Exists(cfg.InboxDir()) ? System.IO.Directory.EnumerateFileSystemEntries(cfg.InboxDir()).Count(p => !System.IO.Path.GetFileName(p).StartsWith('.') && !System.IO.Path.GetFileName(p).StartsWith('_')) : 0; }

@@ -459,6 +459,4 @@ public sealed class OverviewResult
     }
 }
 
-public enum MeKind { Ok, NoEvent, NoPdpa, Unknown }
-
 public sealed record MeResult(MeKind Kind, StudioInfo? Studio);

@@ -226,7 +226,7 @@ public static class PreflightRunner {
             }
         }
         // ต้องลบทั้งรูป+event แล้วปล่อย job id ทุกครั้งที่สร้างงานทดสอบได้
-        await api.DeleteEvent(code, idempotent: true);
+        await api.DeleteEvent(code, photos: true);
         await api.Release(TestFolder);
         return result;
 

@@ -103,8 +103,8 @@ public sealed class AppRuntime
         }
         Keys = new KeyStore(paths.KeyFile);
         Device = DeviceIdentity.Load(
-            readFallback: () => Settings.DeviceFallbackId.Length == 0 ? null : Settings.DeviceFallbackId,
-            writeFallback: id => { Settings.DeviceFallbackId = id; Settings.Save(); },
+            storedId: () => Settings.DeviceFallbackId.Length == 0 ? null : Settings.DeviceFallbackId,
+            storeId: id => { Settings.DeviceFallbackId = id; Settings.Save(); },
             Environment.MachineName,
             null);
         Api = MakeApi(handler);
@@ -384,19 +384,8 @@ public sealed class AppRuntime
     /// </summary>
     public string? PluginVersion()
     {
-        try
-        {
-            var info = Path.Combine(Paths.InstalledPlugin, "Info.lua");
-            if (!File.Exists(info))
-                return null;
-            var text = File.ReadAllText(info);
-            var m = Regex.Match(text, @"VERSION\s*=\s*\{\s*major\s*=\s*(\d+),\s*minor\s*=\s*(\d+),\s*revision\s*=\s*(\d+),\s*build\s*=\s*(\d+)");
-            return m.Success ? PluginVersionSeen = $"{m.Groups[1]}.{m.Groups[2]}.{m.Groups[3]}.{m.Groups[4]}" : null;
-        }
-        catch
-        {
-            return null;
-        }
+        var v = PluginInstaller.VersionOf(Paths.InstalledPlugin);
+        return v is null ? null : PluginVersionSeen = v;
     }
 
     /// <summary>
@@ -537,12 +526,12 @@ public sealed class AppRuntime
                         passWanted = false;
                         lastPassAt = now;
                         var request = new PassRequest(
-                            roots: Roots,
-                            minAgeSeconds: MinAge,
-                            reconcile: now.Minute % 10 == 0,
-                            maxFileBytes: (long)(Studio!.Limits.MaxFileMB <= 0 ? 30 : Studio.Limits.MaxFileMB) * 1024 * 1024,
-                            batchSize: 3,
-                            flushSnoozed: Studio.Status == StudioStatus.closing);
+                            Roots: Roots,
+                            MinAge: MinAge,
+                            Full: now.Minute % 10 == 0,
+                            MaxBytes: (long)(Studio!.Limits.MaxFileMB <= 0 ? 30 : Studio.Limits.MaxFileMB) * 1024 * 1024,
+                            Transfers: 3,
+                            Closing: Studio.Status == StudioStatus.closing);
                         // This continuation runs on a thread-pool thread, so AfterPass, AppendLog
                         // and Changed can fire off the caller's thread. A faulted pass is only
                         // logged.
@@ -620,7 +609,7 @@ public sealed class AppRuntime
             meWanted = true;
         }
         // These states depend on the studio's status, so Me is refreshed on the next tick.
-        if (r.State is UploaderState.paused or UploaderState.quotaBytes or UploaderState.quotaCount or UploaderState.webNotReady or UploaderState.expired)
+        if (r.State is UploaderState.paused or UploaderState.quotaBytes or UploaderState.webNotReady or UploaderState.expired)
             meWanted = true;
         // งานใหม่ที่เพิ่งสร้าง → แสดงลิงก์ QR
         foreach (var (ev, created) in Uploader.Snapshot.NewJobs)
@@ -960,7 +949,7 @@ public sealed class AppRuntime
                     l.Add(new Banner("subExpiring", BannerLevel.warn, sub.DaysLeft is > 0 ? $"แพ็กเกจหมดอายุอีก {sub.DaysLeft} วัน ({ThaiDay.Text(sub.Until)})" : "แพ็กเกจใช้ได้ถึงสิ้นวันนี้ (" + ThaiDay.Text(sub.Until) + ")", Renew(s), sub.ContactUri, "ทักแอดมินเพื่อต่ออายุ"));
                 else if (sub.State == SubState.grace)
                     l.Add(new Banner("subGrace", BannerLevel.warn, "แพ็กเกจหมดอายุแล้ว · ยังส่งรูปได้ถึง " + ThaiDay.Text(sub.GraceUntil), Renew(s), sub.ContactUri, "ทักแอดมินเพื่อต่ออายุ"));
-                else if (sub.State is SubState.trial or SubState.legacy)
+                else if (sub.State is SubState.trial or SubState.free)
                     l.Add(new Banner("subInfo", BannerLevel.info, sub.Line, (sub.Monthly is { Price: > 0 } p ? $"หลังจากนั้น รายเดือน {p.Price:N0} บาท ({p.StorageGB} GB)" : "") + (sub.Yearly is { Price: > 0 } y ? $" · รายปี {y.Price:N0} บาท ({y.StorageGB} GB)" : ""), sub.ContactUri, sub.ContactUri is null ? null : "ทักแอดมิน"));
             }
             // This warns from 90% of the limit, for example from 90 GB of 100 GB. Sizes are shown
@@ -994,10 +983,10 @@ public sealed class AppRuntime
                 l.Add(new Banner("web", BannerLevel.warn, "เว็บยังไม่อัปเดต", "รอแอดมินอัปเดตเว็บ — รูปรอในเครื่อง", null, null));
                 break;
         }
-        // The stuck banner needs files pending for at least 10 minutes while the state is ok or
+        // The stuck banner needs files pending for at least 10 minutes while the state is idle or
         // backoff.
         if (snap.StuckSince is DateTime since2 && (clock() - since2).TotalMinutes >= 10 && snap.Pending > 0
-            && snap.State is UploaderState.ok or UploaderState.backoff)
+            && snap.State is UploaderState.idle or UploaderState.backoff)
             l.Add(new Banner("stuck", BannerLevel.warn, $"รอส่ง {snap.Pending} รูป ค้างมา {(int)(clock() - since2).TotalMinutes} นาที", snap.LastError.Length > 0 ? "ล่าสุด: " + snap.LastError : "โปรแกรมลองใหม่เอง", null, null));
         return l;
     }

@@ -1,3 +1,3 @@
 namespace ObveTec.Core.Runtime;
 
-public enum BannerLevel { ok, warn, bad }
+public enum BannerLevel { ok, warn, bad, info }

@@ -9,6 +9,21 @@ namespace ObveTec.Core.Uploader;
 public sealed record SkipRow(long Size, string Mtime, string Code, int? LimitMB);
 
 /// <summary>
+/// One ledger row. "-" or empty means not done; a thumbnail marked "skip" counts as done, so it is
+/// not sent again.
+/// </summary>
+public sealed record LedgerRow(long Size, string Mtime, string Md5, string FullAt, string ThumbAt)
+{
+    public bool FullDone => Done(FullAt);
+    public bool ThumbDone => Done(ThumbAt);
+
+    /// <summary>The same file version: same size and the same MtimeKey.</summary>
+    public bool Same(LocalFile f) => Size == f.Size && Mtime == f.MtimeKey;
+
+    private static bool Done(string at) => at.Length > 0 && at != "-";
+}
+
+/// <summary>
 ///     Ledger по событиям поверх tsv-файлов v1. Строки дописываются в конец, а
 ///     разросшийся ledger переписывается целиком. Файл, у которого уже загружены
 ///     и полный кадр, и превью, повторно не читается.
