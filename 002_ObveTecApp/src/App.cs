@@ -5,7 +5,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using ObveTec.Core.Runtime;
-using ObveTec.Core.Sending;
 
 namespace ObveTec.App;
 

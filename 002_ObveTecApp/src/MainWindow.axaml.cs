@@ -10,7 +10,7 @@ using Avalonia.Threading;
 using ObveTec.Core;
 using ObveTec.Core.Runtime;
 using ObveTec.Core.Uploader;
-using ObveTec.Core.WinSys;
+using static ObveTec.Core.WinSys;
 using ObveTec.App.Views;
 using System;
 using System.Collections.Generic;
@@ -334,8 +334,8 @@ public partial class MainWindow : Window, IHost
         foot.Children.Clear();
         var banners = rt.Banners();
         // Any Bad banner outweighs Warn banners, and with neither the state is "ok".
-        var worst = banners.Any(b => b.Level == BannerLevel.Bad) ? "bad"
-            : banners.Any(b => b.Level == BannerLevel.Warn) ? "warn" : "ok";
+        var worst = banners.Any(b => b.Level == BannerLevel.bad) ? "bad"
+            : banners.Any(b => b.Level == BannerLevel.warn) ? "warn" : "ok";
 
         var ftp = rt.Ftp;
         var fs = ftp.Stats;
@@ -358,17 +358,17 @@ public partial class MainWindow : Window, IHost
             {
                 // A Bad banner turns the dot red. Otherwise Offline or Hotel gives a warning and
                 // every other state shows ok.
-                dot2 = worst == "bad" ? "bad" : (snap.State is UploaderState.Offline or UploaderState.Hotel ? "warn" : "ok");
+                dot2 = worst == "bad" ? "bad" : (snap.State is UploaderState.offline or UploaderState.captive ? "warn" : "ok");
                 line2 = "หยุดส่งชั่วคราว";
             }
             else
             {
-                dot2 = worst == "bad" ? "bad" : (snap.State is UploaderState.Offline or UploaderState.Hotel ? "warn" : "ok");
+                dot2 = worst == "bad" ? "bad" : (snap.State is UploaderState.offline or UploaderState.captive ? "warn" : "ok");
                 line2 = snap.State switch
                 {
-                    UploaderState.Sending => "กำลังส่ง…",
-                    UploaderState.Offline => "ต่อเน็ตไม่ได้",
-                    UploaderState.Hotel => "ติด Wi‑Fi โรงแรม",
+                    UploaderState.running => "กำลังส่ง…",
+                    UploaderState.offline => "ต่อเน็ตไม่ได้",
+                    UploaderState.captive => "ติด Wi‑Fi โรงแรม",
                     _ => snap.Pending > 0 ? $"รอส่ง {snap.Pending} รูป" : "กำลังส่งอัตโนมัติ",
                 };
             }

@@ -7,7 +7,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using ObveTec.Core;
 using ObveTec.Core.Ftp;
-using ObveTec.Core.WinSys;
+using static ObveTec.Core.WinSys;
 using System.IO;
 
 namespace ObveTec.App.Views;
@@ -97,7 +97,7 @@ public sealed class FtpView : PageView
         return t;
     }
 
-    private static Control HelpRow() => Ui.HStack(8,
+    private Control HelpRow() => Ui.HStack(8,
         Ui.Btn("คู่มือ: กล้อง Wi‑Fi บน Windows", () => H.OpenUrl(H.Rt.Settings.Origin + "/guide?os=win#win-ftp"), null, Ui.Icon("book", 14)),
         Ui.Btn("เปิดไฟล์บันทึก FTP", () => H.OpenPath(H.Rt.Paths.AppData), "sm", Ui.Icon("folder", 13)));
 
@@ -111,8 +111,8 @@ public sealed class FtpView : PageView
         var events = f.Events;
         // Each lookup takes the entry nearest the head of Events. Which one is later is decided by
         // comparing Time, not by position.
-        var loginOk = events.FirstOrDefault(e => e.Kind == FtpEventKind.LoginOk);
-        var loginFail = events.FirstOrDefault(e => e.Kind == FtpEventKind.LoginFail);
+        var loginOk = events.FirstOrDefault(e => e.Kind == FtpEventKind.login);
+        var loginFail = events.FirstOrDefault(e => e.Kind == FtpEventKind.loginFailed);
         // A failure counts only if it is newer than the last successful login and under 15 minutes
         // old. Fail 10:05, ok 10:00: at 10:12 it is 7 minutes old and warns; at 10:20 it is 15,
         // not under 15, and the warning goes away.
@@ -130,12 +130,12 @@ public sealed class FtpView : PageView
         }
         else if (!f.Listening)
         {
-            level = "warn"; title = f.PortState == FtpPortState.Taken
+            level = "warn"; title = f.PortState == FtpPortState.busy
                 ? "เปิดพอร์ตรับรูปไม่ได้ — มีโปรแกรมอื่นใช้อยู่"
                 : "กำลังเปิดพอร์ตรับรูป…";
             // Only PortState Taken is reported as a conflict. Any other state while not listening
             // is shown as still opening.
-            hint = f.PortState == FtpPortState.Taken ? "ปิดโปรแกรม FTP ตัวอื่นที่เปิดค้างไว้ · โปรแกรมลองเปิดใหม่ให้เอง ไม่ต้องกดอะไร" : "รอสักครู่";
+            hint = f.PortState == FtpPortState.busy ? "ปิดโปรแกรม FTP ตัวอื่นที่เปิดค้างไว้ · โปรแกรมลองเปิดใหม่ให้เอง ไม่ต้องกดอะไร" : "รอสักครู่";
         }
         else if (recentFail is not null)
         {
@@ -196,20 +196,20 @@ public sealed class FtpView : PageView
     {
         var rt = H.Rt;
         var fw = rt.FirewallState;
-        if (fw == Firewall.State.Open)
+        if (fw == Firewall.State.ok)
             return Ui.HStack(8, Ui.Dot("ok", 8), Ui.Text("ไฟร์วอลล์ Windows เปิดช่องให้โปรแกรมแล้ว (กล้องต่อเข้าพอร์ต FTP ได้)", "tiny"));
 
         // Blocked and NotAllowed are warnings. Any other state that is not Open is shown as info.
-        var level = fw == Firewall.State.Blocked || fw == Firewall.State.NotAllowed ? "warn" : "info";
+        var level = fw == Firewall.State.blocked || fw == Firewall.State.needsAllow ? "warn" : "info";
         // While a check is running, the title says so whatever the state. The hint below still
         // follows the current state.
         var title = rt.FirewallChecking ? "กำลังตรวจไฟร์วอลล์…"
-            : fw == Firewall.State.Blocked ? "ไฟร์วอลล์บล็อกโปรแกรมนี้อยู่"
-            : fw == Firewall.State.NotAllowed ? "ไฟร์วอลล์ยังไม่เปิดช่องให้กล้อง"
+            : fw == Firewall.State.blocked ? "ไฟร์วอลล์บล็อกโปรแกรมนี้อยู่"
+            : fw == Firewall.State.needsAllow ? "ไฟร์วอลล์ยังไม่เปิดช่องให้กล้อง"
             : "ตรวจไฟร์วอลล์ไม่ได้";
-        var hint = fw == Firewall.State.Blocked
+        var hint = fw == Firewall.State.blocked
             ? "เคยกด Cancel ตอน Windows ถาม — กด เปิดช่องไฟร์วอลล์ โปรแกรมจะลบกฎบล็อกแล้วเพิ่มกฎอนุญาตให้ (Windows ถามสิทธิ์แอดมิน 1 ครั้ง)"
-            : fw == Firewall.State.NotAllowed
+            : fw == Firewall.State.needsAllow
             ? "กล้องจะหาเครื่องนี้ไม่เจอ — กด เปิดช่องไฟร์วอลล์ (Windows ถามสิทธิ์แอดมิน 1 ครั้ง · ทำครั้งเดียว)"
             : "ถ้ากล้องต่อไม่ถึง ให้กด เปิดช่องไฟร์วอลล์";
 
@@ -257,7 +257,7 @@ public sealed class FtpView : PageView
             ("เปิดรับรูปในเครื่องนี้", "สวิตช์มุมขวาบน · Windows ถามเรื่องไฟร์วอลล์ → อนุญาต", on),
             ("ต่อกล้องเข้า Wi‑Fi + กรอก 4 ค่า", "เมนูเครือข่าย (Network) ในกล้อง · โปรแกรมติ๊กให้เองเมื่อกล้องล็อกอินได้", loggedIn),
         };
-        if (route == FtpRoute.Lightroom)
+        if (route == FtpRoute.lightroom)
         {
             steps.Add(("ตั้ง Lightroom Auto Import + ปลั๊กอิน Syvenia", "File → Auto Import · Watched Folder = FTP_IN · Move to = Tether_IN · ปลั๊กอินเฝ้า Tether_IN", done));
             steps.Add(("ถ่ายทดสอบ 1 รูป", "โปรแกรมติ๊กให้เองเมื่อรูปแรกเข้ามาถึงเครื่องนี้", got));
@@ -434,16 +434,16 @@ public sealed class FtpView : PageView
         var ftp = rt.Ftp;
         var route = rt.FtpRoute;
 
-        var optLight = new RadioButton { Content = Ui.Text("ผ่าน Lightroom — มีพรีเซ็ต คัดรูปได้ (Auto Import จาก FTP_IN)"), IsChecked = route == FtpRoute.Lightroom, GroupName = "ftpRoute" };
-        var optDirect = new RadioButton { Content = Ui.Text("ส่งขึ้นคลาวด์เลย — ไม่ต้องเปิด Lightroom ไม่มีพรีเซ็ต (โปรแกรมย่อรูปเอง)"), IsChecked = route == FtpRoute.Direct, GroupName = "ftpRoute" };
+        var optLight = new RadioButton { Content = Ui.Text("ผ่าน Lightroom — มีพรีเซ็ต คัดรูปได้ (Auto Import จาก FTP_IN)"), IsChecked = route == FtpRoute.lightroom, GroupName = "ftpRoute" };
+        var optDirect = new RadioButton { Content = Ui.Text("ส่งขึ้นคลาวด์เลย — ไม่ต้องเปิด Lightroom ไม่มีพรีเซ็ต (โปรแกรมย่อรูปเอง)"), IsChecked = route == FtpRoute.direct, GroupName = "ftpRoute" };
         // Each handler acts only when its own option becomes checked and the route differs. The
         // unchecking of the other option triggers no second call.
-        optLight.IsCheckedChanged += (_, _) => { if (optLight.IsChecked == true && rt.FtpRoute != FtpRoute.Lightroom) rt.SetFtpRoute(FtpRoute.Lightroom); };
-        optDirect.IsCheckedChanged += (_, _) => { if (optDirect.IsChecked == true && rt.FtpRoute != FtpRoute.Direct) rt.SetFtpRoute(FtpRoute.Direct); };
+        optLight.IsCheckedChanged += (_, _) => { if (optLight.IsChecked == true && rt.FtpRoute != FtpRoute.lightroom) rt.SetFtpRoute(FtpRoute.lightroom); };
+        optDirect.IsCheckedChanged += (_, _) => { if (optDirect.IsChecked == true && rt.FtpRoute != FtpRoute.direct) rt.SetFtpRoute(FtpRoute.direct); };
 
         var stack = Ui.VStack(10, optLight, optDirect, Ui.Sep());
 
-        if (route == FtpRoute.Lightroom)
+        if (route == FtpRoute.lightroom)
         {
             stack.Children.Add(Ui.KV("โฟลเดอร์รับไฟล์",
                 Ui.HStack(8,
@@ -478,7 +478,7 @@ public sealed class FtpView : PageView
             if (ftp.Stats.Pending > 0)
                 stack.Children.Add(Ui.KV("กำลังย่อรูป", Ui.Text($"{ftp.Stats.Pending} รูป", "muted"), 140));
         }
-        return Ui.Section("รูปที่รับมาไปไหน", stack, null, route == FtpRoute.Lightroom ? "ผ่าน Lightroom" : "ส่งเลย");
+        return Ui.Section("รูปที่รับมาไปไหน", stack, null, route == FtpRoute.lightroom ? "ผ่าน Lightroom" : "ส่งเลย");
     }
 
     // ── กล้อง (รายกล้อง) ─────────────────────────────────────────────────
@@ -589,7 +589,7 @@ public sealed class FtpView : PageView
         var firstPath = recent[0].path;
         return Ui.Section("รูปที่เพิ่งรับจากกล้อง", strip,
             Ui.Text("ล่าสุด " + Path.GetFileName(firstPath) + " · " + Ui.Ago(recent[0].at, now), "tiny"),
-            rt.FtpRoute == FtpRoute.Lightroom ? "รอ Lightroom หยิบไปแต่ง" : "ย่อแล้ว รอส่งขึ้นเว็บ");
+            rt.FtpRoute == FtpRoute.lightroom ? "รอ Lightroom หยิบไปแต่ง" : "ย่อแล้ว รอส่งขึ้นเว็บ");
     }
 
     // ── เหตุการณ์ล่าสุด ───────────────────────────────────────────────────
@@ -604,23 +604,23 @@ public sealed class FtpView : PageView
             // Any kind not listed falls to a generic warning labelled as an error.
             var (level, label) = e.Kind switch
             {
-                FtpEventKind.Connected => ("info", "ต่อเข้ามา"),
-                FtpEventKind.LoginOk => ("ok", "ล็อกอิน"),
-                FtpEventKind.LoginFail => ("warn", "ล็อกอินไม่ผ่าน"),
-                FtpEventKind.Received => ("ok", "รับรูป"),
-                FtpEventKind.BadFile => ("warn", "ไฟล์น่าสงสัย"),
-                FtpEventKind.WriteFail => ("warn", "เก็บไม่ได้"),
-                FtpEventKind.Disconnected => ("info", "ตัดการเชื่อมต่อ"),
-                FtpEventKind.Dropped => ("warn", "หลุด"),
-                FtpEventKind.PhoneLogin => ("ok", "มือถือเช็ค"),
+                FtpEventKind.connect => ("info", "ต่อเข้ามา"),
+                FtpEventKind.login => ("ok", "ล็อกอิน"),
+                FtpEventKind.loginFailed => ("warn", "ล็อกอินไม่ผ่าน"),
+                FtpEventKind.upload => ("ok", "รับรูป"),
+                FtpEventKind.suspect => ("warn", "ไฟล์น่าสงสัย"),
+                FtpEventKind.failed => ("warn", "เก็บไม่ได้"),
+                FtpEventKind.disconnect => ("info", "ตัดการเชื่อมต่อ"),
+                FtpEventKind.drop => ("warn", "หลุด"),
+                FtpEventKind.phoneCheck => ("ok", "มือถือเช็ค"),
                 _ => ("warn", "ผิดพลาด"),
             };
             var row = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,Auto,*"), ColumnSpacing = 10 };
-            row.Children.Add(Ui.IconBubble(e.Kind == FtpEventKind.Received ? "camera" : level == "warn" ? "bang" : "i", level, 24));
+            row.Children.Add(Ui.IconBubble(e.Kind == FtpEventKind.upload ? "camera" : level == "warn" ? "bang" : "i", level, 24));
             var t = Ui.Text(Ui.Hms(e.Time), "mono", 12); t.Foreground = Ui.Res("Fg3"); Grid.SetColumn(t, 1); row.Children.Add(t);
             // Phone checks are labelled with the raw IP, so a camera nickname stored for the same
             // IP is not applied.
-            var who = e.Kind == FtpEventKind.PhoneLogin ? "มือถือ " + e.Ip : rt.CameraName(e.Ip); // มือถือไม่ใช่กล้อง — ไม่ติดชื่อเล่น
+            var who = e.Kind == FtpEventKind.phoneCheck ? "มือถือ " + e.Ip : rt.CameraName(e.Ip); // มือถือไม่ใช่กล้อง — ไม่ติดชื่อเล่น
             var msg = Ui.Text($"{who} · {label} — {e.Detail}", null, 13); Grid.SetColumn(msg, 2); row.Children.Add(msg);
             rows.Children.Add(row);
         }

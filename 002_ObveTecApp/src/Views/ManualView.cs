@@ -160,7 +160,7 @@ public sealed class ManualView : PageView
             var step = new Grid { ColumnDefinitions = new("28,*"), ColumnSpacing = 8 };
             var num = new Grid { Width = 24, Height = 24 };
             num.Children.Add(new Avalonia.Controls.Shapes.Ellipse { Fill = Ui.Res("Accent") });
-            num.Children.Add(Ui.Text((i + 1).ToString(), size: 13, weight: FontWeight.Bold, brush: Brushes.White));
+            num.Children.Add(Ui.Text((i + 1).ToString(), size: 13, weight: FontWeight.Bold, fg: Brushes.White));
             // Children[1] is the number text, because the ellipse was added first; changing the
             // add order breaks this index.
             num.Children[1].HorizontalAlignment = HorizontalAlignment.Center;

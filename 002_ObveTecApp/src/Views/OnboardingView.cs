@@ -5,7 +5,6 @@ using Avalonia.Media;
 using ObveTec.Core;
 using ObveTec.Core.Api;
 using ObveTec.Core.Models;
-using ObveTec.App.Services;
 
 namespace ObveTec.App.Views;
 
@@ -41,7 +40,7 @@ public sealed class OnboardingView : PageView
 
         var page = Ui.VStack(0);
         var head = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
-        head.Children.Add(Ui.VStack(2, Ui.Text("ตั้งค่าครั้งแรก", style: "h1"), Ui.Text("3 ขั้น ประมาณ 3 นาที (ไม่รวมตั้งค่า Lightroom) · โปรแกรมติดตั้งปลั๊กอินและสร้างโฟลเดอร์ให้เอง", style: "muted")));
+        head.Children.Add(Ui.VStack(2, Ui.Text("ตั้งค่าครั้งแรก", cls: "h1"), Ui.Text("3 ขั้น ประมาณ 3 นาที (ไม่รวมตั้งค่า Lightroom) · โปรแกรมติดตั้งปลั๊กอินและสร้างโฟลเดอร์ให้เอง", cls: "muted")));
         page.Children.Add(head);
         page.Children.Add(Ui.Spacer(18));
 
@@ -49,11 +48,11 @@ public sealed class OnboardingView : PageView
         var step1Body = Ui.VStack(6);
         if (hasKey && studio is not null)
         {
-            step1Body.Children.Add(Ui.Text($"สตูดิโอ: {studio.Name} · รหัสใช้ได้ · เครื่องนี้จำรหัสไว้แล้ว", style: "muted"));
+            step1Body.Children.Add(Ui.Text($"สตูดิโอ: {studio.Name} · รหัสใช้ได้ · เครื่องนี้จำรหัสไว้แล้ว", cls: "muted"));
         }
         else
         {
-            step1Body.Children.Add(Ui.Text(rt.BadKey ? "รหัสใช้ไม่ได้แล้ว — ขอรหัสใหม่จากแอดมินทาง LINE แล้ววางใหม่" : "รหัสที่ได้ทาง LINE · ใส่ครั้งเดียว เครื่องนี้จะจำไว้", style: "muted"));
+            step1Body.Children.Add(Ui.Text(rt.BadKey ? "รหัสใช้ไม่ได้แล้ว — ขอรหัสใหม่จากแอดมินทาง LINE แล้ววางใหม่" : "รหัสที่ได้ทาง LINE · ใส่ครั้งเดียว เครื่องนี้จะจำไว้", cls: "muted"));
         }
         if (!hasKey)
         {
@@ -62,13 +61,13 @@ public sealed class OnboardingView : PageView
             enter.MinWidth = 76; enter.FontSize = 15;
             // Shows the rejection right away when a saved key has gone bad, before anything is
             // typed.
-            codeErr = Ui.Text(rt.BadKey ? "รหัสใช้ไม่ได้แล้ว — ขอรหัสใหม่จากแอดมิน" : "", fontSize: 13, fg: Ui.Res("Red"));
+            codeErr = Ui.Text(rt.BadKey ? "รหัสใช้ไม่ได้แล้ว — ขอรหัสใหม่จากแอดมิน" : "", size: 13, fg: Ui.Res("Red"));
             var codeRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 10 };
             codeRow.Children.Add(code);
             Grid.SetColumn(enter, 1);
             codeRow.Children.Add(enter);
             step1Body.Children.Add(codeRow);
-            step1Body.Children.Add(Ui.Text("พิมพ์ตัวใหญ่/เล็ก หรือมีขีด/เว้นวรรคปนมาได้ โปรแกรมจัดให้เอง · ไม่มีรหัส → ขอจากแอดมินทาง LINE", style: "tiny"));
+            step1Body.Children.Add(Ui.Text("พิมพ์ตัวใหญ่/เล็ก หรือมีขีด/เว้นวรรคปนมาได้ โปรแกรมจัดให้เอง · ไม่มีรหัส → ขอจากแอดมินทาง LINE", cls: "tiny"));
             step1Body.Children.Add(codeErr);
             // Enter goes through EnterCode, so the busy guard also stops repeated key presses.
             code.KeyDown += (_, e) => { if (e.Key == Avalonia.Input.Key.Return) EnterCode(); };
@@ -88,12 +87,12 @@ public sealed class OnboardingView : PageView
         {
             // agreedLatest is only true when studio is non-null. The version suffix is left out
             // when PdpaVersion is null or empty.
-            step2Body.Children.Add(Ui.Text($"ยอมรับแล้ว{(studio!.PdpaVersion is { Length: > 0 } v ? $" · ฉบับ {v}" : "")} · ห้ามส่งรหัสต่อ", style: "muted"));
+            step2Body.Children.Add(Ui.Text($"ยอมรับแล้ว{(studio!.PdpaVersion is { Length: > 0 } v ? $" · ฉบับ {v}" : "")} · ห้ามส่งรหัสต่อ", cls: "muted"));
         }
         else if (activeStep == 2)
         {
             // This branch runs only at step 2, which needs a loaded studio.
-            step2Body.Children.Add(Ui.Text($"สตูดิโอเป็นผู้รับผิดชอบรูปแขกที่ส่งขึ้นแกลเลอรี · ข้อตกลงฉบับ {studio!.PdpaCurrent} อ่านฉบับเต็มบนเว็บก่อนกดยอมรับ", style: "muted"));
+            step2Body.Children.Add(Ui.Text($"สตูดิโอเป็นผู้รับผิดชอบรูปแขกที่ส่งขึ้นแกลเลอรี · ข้อตกลงฉบับ {studio!.PdpaCurrent} อ่านฉบับเต็มบนเว็บก่อนกดยอมรับ", cls: "muted"));
             agree = new CheckBox { Content = "ฉันอ่านและยอมรับข้อตกลงการใช้งานแล้ว" };
             accept = Ui.Btn("ยอมรับและไปต่อ", AcceptTerms, "accent");
             // Starts disabled so accept can't be pressed before the box is ticked.
@@ -101,7 +100,7 @@ public sealed class OnboardingView : PageView
             // Accept is enabled only while the box is ticked and no request is running. The
             // finally block in AcceptTerms applies the same rule when it re-enables the button.
             agree.IsCheckedChanged += (_, _) => accept.IsEnabled = agree.IsChecked == true && !busy;
-            termsErr = Ui.Text("", fontSize: 13, fg: Ui.Res("Red"));
+            termsErr = Ui.Text("", size: 13, fg: Ui.Res("Red"));
             step2Body.Children.Add(Ui.HStack(10, Ui.Btn("อ่านข้อตกลงฉบับเต็ม", () => H.OpenUrl(rt.Settings.Origin + "/terms"), icon: Ui.Icon("external")), agree));
             step2Body.Children.Add(Ui.HStack(10, accept, termsErr));
         }
@@ -118,14 +117,14 @@ public sealed class OnboardingView : PageView
         // Missing means this build has no plugin bundled, so reinstalling can't work until the
         // files are put back.
         string setupLine = pluginVer != null ? $"ติดตั้งปลั๊กอินแล้ว (เวอร์ชัน {pluginVer}) · ถ้า Lightroom เปิดอยู่ตอนนี้ ปิดแล้วเปิดใหม่ 1 ครั้ง"
-            : setup?.Kind == PluginInstallKind.Missing ? "โปรแกรมรุ่นนี้ไม่มีปลั๊กอินแนบมา — เอา OBVETEC SCAN.exe กลับไปไว้ข้างโฟลเดอร์ plugin แล้วกด ติดตั้งใหม่"
+            : setup?.Kind == PluginInstallKind.NotBundled ? "โปรแกรมรุ่นนี้ไม่มีปลั๊กอินแนบมา — เอา OBVETEC SCAN.exe กลับไปไว้ข้างโฟลเดอร์ plugin แล้วกด ติดตั้งใหม่"
             : "ยังไม่ได้ติดตั้ง — กด ติดตั้งปลั๊กอินใหม่";
         step3Body.Children.Add(Ui.Text(setupLine, "muted"));
         step3Body.Children.Add(Ui.Text("สร้างโฟลเดอร์ให้แล้ว · ใช้ตั้ง Tethered Capture กับปลั๊กอิน (ดูคู่มือ)", "muted"));
         foreach (var p in new[] { rt.Paths.FtpIn, rt.Paths.TetherIn, rt.Paths.SyveniaOut })
         {
             var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 8 };
-            var pill = new Border { Background = Ui.Res("Fill"), CornerRadius = new Avalonia.CornerRadius(8), Padding = new Avalonia.Thickness(10, 6), Child = Ui.Text(p, "mono", fontSize: 13) };
+            var pill = new Border { Background = Ui.Res("Fill"), CornerRadius = new Avalonia.CornerRadius(8), Padding = new Avalonia.Thickness(10, 6), Child = Ui.Text(p, "mono", size: 13) };
             row.Children.Add(pill);
             var copyBtn = Ui.Btn("ก๊อป", () => H.Copy(p), "sm", Ui.Icon("copy", 13));
             Grid.SetColumn(copyBtn, 1);
@@ -171,7 +170,7 @@ public sealed class OnboardingView : PageView
                 Children =
                 {
                     new Ellipse { Fill = state == "cur" ? Ui.Res("Accent") : Ui.Res("Fill2") },
-                    Ui.Text(n.ToString(), fontSize: 14, weight: FontWeight.Bold, fg: state == "cur" ? Brushes.White : Ui.Res("Fg2")),
+                    Ui.Text(n.ToString(), size: 14, weight: FontWeight.Bold, fg: state == "cur" ? Brushes.White : Ui.Res("Fg2")),
                 },
             },
         };
@@ -180,7 +179,7 @@ public sealed class OnboardingView : PageView
         if (badge is Grid g && g.Children.Count > 1 && g.Children[1] is TextBlock tb) { tb.HorizontalAlignment = HorizontalAlignment.Center; tb.VerticalAlignment = VerticalAlignment.Center; }
         badge.VerticalAlignment = VerticalAlignment.Top;
         row.Children.Add(badge);
-        var content = Ui.VStack(6, Ui.Text(title, style: "h2"), body);
+        var content = Ui.VStack(6, Ui.Text(title, cls: "h2"), body);
         // Steps not reached yet are dimmed but still shown.
         content.Opacity = state == "todo" ? 0.55 : 1;
         Grid.SetColumn(content, 1);
@@ -205,10 +204,10 @@ public sealed class OnboardingView : PageView
             codeErr!.Foreground = Ui.Res("Red");
             codeErr.Text = r.Error.Code switch
             {
-                ApiCode.BadKey => "รหัสไม่ถูกต้องหรือถูกเปลี่ยนแล้ว — ก๊อปจาก LINE มาวางใหม่ทั้งรหัส หรือขอรหัสใหม่จากแอดมิน",
-                ApiCode.UpgradeRequired or ApiCode.BadVersion => "เว็บยังไม่อัปเดต — รอแอดมินอัปเดตเว็บก่อน แล้วลองใหม่",
-                ApiCode.CaptivePortal => "ติด Wi‑Fi ที่ต้องล็อกอิน — เปิดเบราว์เซอร์ล็อกอินก่อน แล้วกด เข้า อีกครั้ง",
-                ApiCode.NetworkOffline or ApiCode.NetworkTimeout => "ต่อเน็ตไม่ได้ — เช็กเน็ตแล้วลองใหม่",
+                ApiCode.unauthorized or ApiCode.invalidCode => "รหัสไม่ถูกต้องหรือถูกเปลี่ยนแล้ว — ก๊อปจาก LINE มาวางใหม่ทั้งรหัส หรือขอรหัสใหม่จากแอดมิน",
+                ApiCode.oldWeb or ApiCode.bad_version => "เว็บยังไม่อัปเดต — รอแอดมินอัปเดตเว็บก่อน แล้วลองใหม่",
+                ApiCode.captive => "ติด Wi‑Fi ที่ต้องล็อกอิน — เปิดเบราว์เซอร์ล็อกอินก่อน แล้วกด เข้า อีกครั้ง",
+                ApiCode.offline or ApiCode.timeout => "ต่อเน็ตไม่ได้ — เช็กเน็ตแล้วลองใหม่",
                 _ => r.Error.Thai,
             };
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -26,7 +27,7 @@ public sealed class OverviewView : PageView
         // The dot turns to a warning only for Offline and WifiChanged. Other failure states still
         // show "ok" here.
         var upd = Ui.HStack(6,
-            Ui.Dot(sn.State is UploaderState.Offline or UploaderState.WifiChanged ? "warn" : "ok"),
+            Ui.Dot(sn.State is UploaderState.offline or UploaderState.captive ? "warn" : "ok"),
             Ui.Text("อัปเดตสด · " + Ui.Hms(now), "muted"));
         page.Children.Add(Header("ภาพรวม", Ui.ThaiDate(now), upd));
 
@@ -164,12 +165,12 @@ public sealed class OverviewView : PageView
         // empty queue would show as waiting to send.
         var (netKind, netVal, netLine) = sn.State switch
         {
-            UploaderState.Uploading => ("ok", "กำลังส่ง", $"รอส่ง {sn.Pending} รูป"),
-            UploaderState.Idle when sn.Pending == 0 => ("ok", "ส่งครบแล้ว", sn.LastSuccessAt is { } a ? "ล่าสุด " + Ui.Hms(a) : "ยังไม่มีรูปวันนี้"),
-            UploaderState.Idle => ("warn", $"รอส่ง {sn.Pending} รูป", "รอบถัดไปไม่เกิน 20 วิ"),
-            UploaderState.Offline => ("bad", "ต่อเน็ตไม่ได้", $"รอส่ง {sn.Pending} รูป"),
-            UploaderState.WifiChanged => ("bad", "ติด Wi‑Fi โรงแรม", "ล็อกอินในเบราว์เซอร์"),
-            UploaderState.RetryCooldown => ("warn", "รอลองใหม่", sn.LastError),
+            UploaderState.running => ("ok", "กำลังส่ง", $"รอส่ง {sn.Pending} รูป"),
+            UploaderState.idle when sn.Pending == 0 => ("ok", "ส่งครบแล้ว", sn.LastSuccessAt is { } a ? "ล่าสุด " + Ui.Hms(a) : "ยังไม่มีรูปวันนี้"),
+            UploaderState.idle => ("warn", $"รอส่ง {sn.Pending} รูป", "รอบถัดไปไม่เกิน 20 วิ"),
+            UploaderState.offline => ("bad", "ต่อเน็ตไม่ได้", $"รอส่ง {sn.Pending} รูป"),
+            UploaderState.captive => ("bad", "ติด Wi‑Fi โรงแรม", "ล็อกอินในเบราว์เซอร์"),
+            UploaderState.backoff => ("warn", "รอลองใหม่", sn.LastError),
             _ => ("bad", ObveTec.Core.Runtime.AppRuntime.StatusThai(s ?? new StudioInfo()), sn.LastError.Length > 0 ? sn.LastError : "ดูแถบเตือนด้านบน")
         };
 
@@ -177,14 +178,14 @@ public sealed class OverviewView : PageView
         // even if the last known status was active.
         var cloudKind = s == null ? "none"
             : rt.MeError != null ? "bad"
-            : s.Status == StudioStatus.Active && !s.Expired ? "ok" : "bad";
+            : s.Status == StudioStatus.active && !s.Expired ? "ok" : "bad";
         string cloudVal, cloudLine;
         if (s != null)
         {
             if (rt.MeError is { } me) { cloudVal = "ติดต่อไม่ได้"; cloudLine = me.Thai; }
             else
             {
-                cloudVal = s.Status == StudioStatus.Active && !s.Expired ? "พร้อมรับรูป" : ObveTec.Core.Runtime.AppRuntime.StatusThai(s);
+                cloudVal = s.Status == StudioStatus.active && !s.Expired ? "พร้อมรับรูป" : ObveTec.Core.Runtime.AppRuntime.StatusThai(s);
                 cloudLine = rt.MeAt is { } ma ? "ตรวจล่าสุด " + Ui.Hm(ma) : "ผ่านเว็บ Syvenia";
             }
         }
@@ -462,10 +463,10 @@ public sealed class OverviewView : PageView
             Ui.VStack(0, Ui.Text(sn.UploadedToday.ToString(), size: 30, weight: FontWeight.Bold),
                 Ui.Text("ส่งวันนี้ (รูป)", "muted")),
             Ui.VStack(0, Ui.Text(sn.Failed24h.ToString(), size: 30, weight: FontWeight.Bold,
-                    foreground: sn.Failed24h > 0 ? Ui.Res("Red") : Ui.Res("Green")),
+                    fg: sn.Failed24h > 0 ? Ui.Res("Red") : Ui.Res("Green")),
                 Ui.Text("ล้มเหลว", "muted")),
             Ui.VStack(0, Ui.Text(sn.Pending.ToString(), size: 30, weight: FontWeight.Bold,
-                    foreground: sn.Pending > 0 ? Ui.Res("Orange") : Ui.Res("Fg")),
+                    fg: sn.Pending > 0 ? Ui.Res("Orange") : Ui.Res("Fg")),
                 Ui.Text("รอส่ง", "muted")));
         // This uses the same 1–300 second window as the route header, so both cards agree on
         // whether there is data for today.

@@ -68,7 +68,7 @@ public abstract class PageView : UserControl
     /// <summary>Fill = content fills the page without padding or scrolling.</summary>
     protected virtual bool Fill => false;
 
-    protected Control Header(string title, string? sub, params Control[] right)
+    protected Control Header(string title, string? sub = null, params Control[] right)
     {
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Avalonia.Thickness(0, 0, 0, 18) };
         var left = Ui.VStack(2, Ui.Text(title, "h1"));

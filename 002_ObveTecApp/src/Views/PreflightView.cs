@@ -141,13 +141,13 @@ public sealed class PreflightView : PageView
         var left = Ui.VStack(2, Ui.Text(it.Title, "h3"));
         // Fix text appears only for levels that call for action. Ok and Skipped rows show just the
         // title, even if Fix is set.
-        if (!string.IsNullOrEmpty(it.Fix) && it.Level is PfLevel.Bad or PfLevel.Warn or PfLevel.Working)
+        if (!string.IsNullOrEmpty(it.Fix) && it.Level is PfLevel.bad or PfLevel.warn)
             left.Children.Add(Ui.Text(it.Fix!, "muted"));
         Grid.SetColumn(left, 1);
         grid.Children.Add(left);
 
         var tag = Ui.Text(it.Detail, null, 13, null,
-            it.Level == PfLevel.Skipped ? Ui.Res("Fg2") : Ui.Color(level));
+            it.Level == PfLevel.info ? Ui.Res("Fg2") : Ui.Color(level));
         tag.TextAlignment = TextAlignment.Right;
         tag.MaxWidth = 380;
         tag.VerticalAlignment = VerticalAlignment.Top;
@@ -156,13 +156,13 @@ public sealed class PreflightView : PageView
 
         // Each action button is tied to one item id and one level. Any other id or level gets no
         // button.
-        if (it.Id == "login" && it.Level == PfLevel.Warn)
+        if (it.Id == "login" && it.Level == PfLevel.warn)
         {
             var do_ = Ui.Btn("เปิดสวิตช์", () => H.Go("settings"), "sm");
             left.Children.Add(do_);
             do_.HorizontalAlignment = HorizontalAlignment.Left;
         }
-        if (it.Id == "plugin" && it.Level == PfLevel.Bad)
+        if (it.Id == "plugin" && it.Level == PfLevel.bad)
         {
             var fix = Ui.Btn("ติดตั้งปลั๊กอินใหม่", () =>
             {

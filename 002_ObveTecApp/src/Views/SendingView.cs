@@ -20,13 +20,13 @@ public sealed class SendingView : PageView
         // shows its enum name in the bad tone.
         var (label, tone) = snap.State switch
         {
-            UploaderState.Uploading => ("กำลังส่ง", "ok"),
-            UploaderState.Idle => rt.Running ? ("ทำงาน", "ok") : ("หยุดชั่วคราว", "warn"),
-            UploaderState.Offline => ("ต่อเน็ตไม่ได้", "bad"),
-            UploaderState.HotelWifi => ("ติด Wi‑Fi โรงแรม", "bad"),
-            UploaderState.RetryWaiting => ("รอลองใหม่", "warn"),
-            UploaderState.NeedSecret => ("ยังไม่มีรหัส", "warn"),
-            UploaderState.SecretInvalid => ("รหัสใช้ไม่ได้", "bad"),
+            UploaderState.running => ("กำลังส่ง", "ok"),
+            UploaderState.idle => rt.Running ? ("ทำงาน", "ok") : ("หยุดชั่วคราว", "warn"),
+            UploaderState.offline => ("ต่อเน็ตไม่ได้", "bad"),
+            UploaderState.captive => ("ติด Wi‑Fi โรงแรม", "bad"),
+            UploaderState.backoff => ("รอลองใหม่", "warn"),
+            UploaderState.noKey => ("ยังไม่มีรหัส", "warn"),
+            UploaderState.badKey => ("รหัสใช้ไม่ได้", "bad"),
             _ => (snap.State.ToString(), "bad"),
         };
 
@@ -57,7 +57,7 @@ public sealed class SendingView : PageView
             Ui.KV("ปลายทาง", Ui.HStack(6, Ui.Dot(rt.Studio is null ? "warn" : "ok"),
                 Ui.Text(rt.Studio is null ? "ยังไม่ได้เชื่อมกับสตูดิโอ"
                     : "ส่งผ่านเว็บ · สตูดิโอ: " + rt.Studio.Name + " · " +
-                      (rt.Studio.Status == StudioStatus.Active && !rt.Studio.Expired ? "พร้อมส่ง" : ObveTec.Core.Runtime.AppRuntime.StatusThai(rt.Studio)))), 130),
+                      (rt.Studio.Status == StudioStatus.active && !rt.Studio.Expired ? "พร้อมส่ง" : ObveTec.Core.Runtime.AppRuntime.StatusThai(rt.Studio)))), 130),
             Ui.KV("ตรวจไฟล์ใหม่ทุก", "20 วินาที (มีรูปรอ) · 60 วินาที (ว่าง) · ทันทีเมื่อมีไฟล์ใหม่", 130),
             Ui.KV("รอไฟล์เขียนเสร็จ", $"{rt.MinAge} วินาที", 130),
             Ui.KV("ส่งพร้อมกัน", "3 ไฟล์ · รูปเต็มก่อน แล้วรูปย่อ 480 px", 130),

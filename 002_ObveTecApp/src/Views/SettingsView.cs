@@ -62,7 +62,7 @@ public sealed class SettingsView : PageView
                 Cursor = new Cursor(StandardCursorType.Hand),
             };
             StackPanel inner = Ui.VStack(2,
-                Ui.Text("กขค Aa", size: 15 * sc, weight: FontWeight.SemiBold, brush: on ? Ui.Res("Accent") : null),
+                Ui.Text("กขค Aa", size: 15 * sc, weight: FontWeight.SemiBold, fg: on ? Ui.Res("Accent") : null),
                 Ui.Text(label, "tiny"));
             foreach (Control ch in inner.Children) ch.HorizontalAlignment = HorizontalAlignment.Center;
             card.Child = inner;
@@ -84,7 +84,7 @@ public sealed class SettingsView : PageView
         if (st != null)
         {
             // Expired wins over status. Any status other than Ok or Warn is treated as "bad".
-            string tone = st.Expired ? "bad" : st.Status == StudioStatus.Ok ? "ok" : st.Status == StudioStatus.Warn ? "warn" : "bad";
+            string tone = st.Expired ? "bad" : st.Status == StudioStatus.active ? "ok" : st.Status == StudioStatus.closing ? "warn" : "bad";
             Grid head = new() { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
             // When the tone is "ok", a fixed ready text replaces the status text. The pill still
             // shows the status text.
@@ -217,7 +217,7 @@ public sealed class SettingsView : PageView
             Ui.KV("", Ui.HStack(8, Ui.Btn("ติดตั้งปลั๊กอินใหม่", () =>
             {
                 // The button press itself is passed in as the user's confirmation.
-                ObveTec.Core.PluginInstallResult r = rt.InstallPlugin(userConfirmed: true);
+                ObveTec.Core.PluginInstallResult r = rt.InstallPlugin(force: true);
                 rt.AppendLog(r.Thai);
                 H.Toast(r.Thai);
                 H.Repaint();

@@ -14,7 +14,6 @@ using Avalonia.Threading;
 using Microsoft.Web.WebView2.Core;
 using ObveTec.Core.Api;
 using ObveTec.Core.Models;
-using ObveTec.Core.Studio;
 
 namespace ObveTec.App.Views;
 
