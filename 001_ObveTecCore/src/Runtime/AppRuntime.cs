@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using ObveTec.Core.Api;
 using ObveTec.Core.Device;
 using ObveTec.Core.Ftp;
