@@ -23,10 +23,10 @@ public class App : Application
             d.ShutdownMode = ShutdownMode.OnExplicitShutdown;   // background-safe
             var rt = MainWindow.LiveRuntime();
             Main = new MainWindow(rt, d.Args?.Contains("--minimized") == true);
-            d.MainWindow = Main;
-            // With "--minimized" the window is created but never shown; the tray handlers still
+            // With "--minimized" the window is created but never shown: the lifetime shows the
+            // window it is handed, so it gets one only for a normal start. The tray handlers still
             // reach it through Main.
-            if (d.Args?.Contains("--minimized") != true) Main.Show();
+            if (d.Args?.Contains("--minimized") != true) d.MainWindow = Main;
         }
         base.OnFrameworkInitializationCompleted();
     }

@@ -283,6 +283,8 @@ public partial class MainWindow : Window, IHost
             // log.
             var root = rt.Roots[0];
             Directory.CreateDirectory(root);
+            // Opened runs again each time the window is shown from the tray; one watcher is kept.
+            fsw?.Dispose();
             fsw = new FileSystemWatcher(root)
             {
                 IncludeSubdirectories = true, NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.Size | NotifyFilters.LastWrite

@@ -46,6 +46,10 @@ public class WindowTests
             Assert.IsType(page, Shown(w));
         }
 
+        // The trial line is an info banner and takes the info style, not the error one.
+        w.Go("overview");
+        Assert.Contains(Shown(w).GetLogicalDescendants().OfType<Avalonia.Controls.Border>(), b => b.Classes.Contains("info"));
+
         w.Scale = 1.2;
         Assert.Equal(1.2, Settings.Load(env.Paths.SettingsFile).FontScale);
         w.QuitApp();

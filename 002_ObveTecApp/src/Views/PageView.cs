@@ -143,7 +143,7 @@ public abstract class PageView : UserControl
             CornerRadius = new CornerRadius(12),
             Padding = new Avalonia.Thickness(14, 12),
             BorderThickness = new Avalonia.Thickness(1),
-            Classes = { lv == "ok" ? "ok" : lv == "warn" ? "warn" : "bad" },
+            Classes = { lv is "ok" or "warn" or "info" ? lv : "bad" },
             Background = Ui.Tint(lv),
         };
     }
