@@ -86,7 +86,7 @@ public static class Program
                     limits = new { maxBytes = 26843545600L, maxJobs = s.MaxJobs, retentionDays = 60, maxFileMB = s.MaxFileMB, maxEdge = "2048" },
                     usageBytes = events.Sum(e => e.Photos.Values.Sum(p => p.Size)),
                     jobsActive = events.Count,
-                    versions = new { latestApp = store.LatestVersion, minApp = "", downloadUrl = "", latestPlugin = "" },
+                    versions = new { latestApp = store.LatestVersion, minApp = store.MinVersion, downloadUrl = "", latestPlugin = "" },
                     today,
                     sub = new
                     {

@@ -54,6 +54,8 @@ public sealed class Store
     public string TermsVersion { get; set; } = "1";
     /// <summary>The program version /download/latest-win.json names.</summary>
     public string LatestVersion { get; set; } = "1.0.0.0";
+    /// <summary>The oldest program version the web still takes; empty sets no minimum.</summary>
+    public string MinVersion { get; set; } = "";
     public List<Studio> Studios { get; }
     public State State { get; }
 

@@ -43,13 +43,13 @@ public sealed class Env : IAsyncDisposable
         return new Env(store, web);
     }
 
-    public AppRuntime Runtime(string? bundledPlugin = null, HttpMessageHandler? handler = null) =>
-        new(Paths, "1.0.0.0", () => Now, handler, bundledPlugin) { MinAge = 0 };
+    public AppRuntime Runtime(string? bundledPlugin = null, HttpMessageHandler? handler = null, string version = "1.0.0.0") =>
+        new(Paths, version, () => Now, handler, bundledPlugin) { MinAge = 0 };
 
     /// <summary>A runtime that has entered the studio's code and accepted the terms.</summary>
-    public async Task<AppRuntime> Ready(HttpMessageHandler? handler = null)
+    public async Task<AppRuntime> Ready(HttpMessageHandler? handler = null, string version = "1.0.0.0")
     {
-        var rt = Runtime(null, handler);
+        var rt = Runtime(null, handler, version);
         Assert.True((await rt.TryCode(Studio.Code)).Ok);
         Assert.True((await rt.AcceptTerms()).Ok);
         await rt.RefreshMe();

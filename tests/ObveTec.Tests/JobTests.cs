@@ -81,11 +81,13 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Banners_NewTermsGiveTerms_ExpiredTrialGivesExpiredAndNoPass()
+    public async Task Banners_BelowMinByNumber_NewTermsGiveTerms_ExpiredTrialGivesExpiredAndNoPass()
     {
         await using var env = await Env.Start();
-        var rt = await env.Ready();
+        env.Store.MinVersion = "1.10.0";
+        var rt = await env.Ready(version: "1.9.0");
         Assert.Contains(rt.Banners(), b => b.Kind == "subInfo");
+        Assert.Contains(rt.Banners(), b => b.Kind == "belowMin");
 
         env.Store.TermsVersion = "2";
         await rt.RefreshMe();
@@ -126,12 +128,14 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Preflight_TestUploadPassesAndLeavesNoTestJobBehind()
+    public async Task Preflight_TestUploadPassesAndLeavesNoTestJobBehind_NewerVersionIsNotBelowMin()
     {
         await using var env = await Env.Start();
-        var rt = await env.Ready();
+        env.Store.MinVersion = "1.9.0";
+        var rt = await env.Ready(version: "1.10.0");
 
         var report = await rt.RunPreflight();
+        Assert.Equal(PfLevel.ok, report.Items.Single(i => i.Id == "app").Level);
 
         Assert.Equal(PfLevel.ok, report.Items.Single(i => i.Id == "testUpload").Level);
         Assert.True(report.CodeReady);

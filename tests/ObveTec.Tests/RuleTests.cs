@@ -40,6 +40,20 @@ public class RuleTests
         }
     }
 
+    /// <summary>Answers every upload with the web's "job closed" reply.</summary>
+    private sealed class ClosedJob() : DelegatingHandler(new SocketsHttpHandler { AllowAutoRedirect = false })
+    {
+        public int Puts;
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            if (request.Method != HttpMethod.Put) return base.SendAsync(request, ct);
+            Puts++;
+            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.Conflict)
+                { Content = new StringContent("{\"error\":\"closed\"}", Encoding.UTF8, "application/json") });
+        }
+    }
+
     private static async Task<ApiError?> ErrorFrom(Canned reply)
     {
         var api = new WebApi(new WebApiConfig
@@ -154,6 +168,19 @@ public class RuleTests
 
         Assert.Equal(1, (await Env.Pass(rt)).UploadedSession);
         Assert.Equal(3, handler.Puts);
+    }
+
+    [Fact]
+    public async Task UploadItems_ClosedJobGetsNoThumbnailAfterItsPhoto()
+    {
+        await using var env = await Env.Start();
+        var handler = new ClosedJob();
+        var rt = await env.Ready(handler);
+        env.Photo("Closed", "a.jpg");
+
+        await Env.Pass(rt);
+
+        Assert.Equal(1, handler.Puts);
     }
 
     [Fact]

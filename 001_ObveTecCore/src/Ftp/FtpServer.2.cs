@@ -252,7 +252,7 @@ internal sealed class FtpSession
 
     private void DropPassive() { try { pasv?.Stop(); } catch { } pasv = null; }
 
-    /// <summary>ปลายทาง active mode ต้องเป็นเครื่องเดียวกับที่ต่อสายควบคุมเข้ามา</summary>
+    /// <summary>ปลายทาง active mode และสายข้อมูล passive ต้องเป็นเครื่องเดียวกับที่ต่อสายควบคุมเข้ามา</summary>
     private bool IsPeer(IPAddress a) => (a.IsIPv4MappedToIPv6 ? a.MapToIPv4() : a).ToString() == remoteIp;
 
     private async Task Passive(bool extended)
@@ -276,8 +276,9 @@ internal sealed class FtpSession
         if (pasv != null)
         {
             // Waits up to 30 s for the client. The listener is dropped after one accept, so each
-            // transfer needs a fresh PASV or EPSV.
-            try { using var cts = new CancellationTokenSource(30000); TcpClient c = await pasv.AcceptTcpClientAsync(cts.Token); DropPassive(); return c; }
+            // transfer needs a fresh PASV or EPSV. A connection from another host is closed, and
+            // the transfer gets 425.
+            try { using var cts = new CancellationTokenSource(30000); TcpClient c = await pasv.AcceptTcpClientAsync(cts.Token); DropPassive(); if (IsPeer(((IPEndPoint)c.Client.RemoteEndPoint!).Address)) return c; c.Dispose(); return null; }
             catch { DropPassive(); return null; }
         }
         if (activeTarget != null)

@@ -114,15 +114,17 @@ public sealed class FtpServer
         try
         {
             System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(cfg.LogPath)!);
-            var fi = new System.IO.FileInfo(cfg.LogPath);
-            // Rotates at 1,000,000 bytes and overwrites the old ".1", so the log and its backup
-            // together stay near 2 MB.
-            if (fi.Exists && fi.Length > 1_000_000) System.IO.File.Move(cfg.LogPath, cfg.LogPath + ".1", true);
             var line = Now.AddHours(7).ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture)
                        + "\t" + ip + "\t" + kind + "\t" + text.Replace('\t', ' ').Replace('\r', ' ').Replace('\n', ' ') + "\n";
-            // Appending under gate keeps lines from concurrent sessions from interleaving; the
-            // rotation check above runs outside the lock.
-            lock (gate) System.IO.File.AppendAllText(cfg.LogPath, line);
+            // Appending under gate keeps lines from concurrent sessions from interleaving, and the
+            // rotation runs under it too. It rotates at 1,000,000 bytes and overwrites the old
+            // ".1", so the log and its backup together stay near 2 MB.
+            lock (gate)
+            {
+                var fi = new System.IO.FileInfo(cfg.LogPath);
+                if (fi.Exists && fi.Length > 1_000_000) System.IO.File.Move(cfg.LogPath, cfg.LogPath + ".1", true);
+                System.IO.File.AppendAllText(cfg.LogPath, line);
+            }
         }
         catch { }
     }
@@ -187,6 +189,9 @@ public sealed class FtpServer
 
                 lock (gate)
                 {
+                    // A Stop that came while the port was being bound has already cleared the
+                    // table, so this listener is closed instead of registered.
+                    if (ct.IsCancellationRequested) { l.Stop(); break; }
                     listeners[port] = l;
                     // Stores the bound port, which for a configured 0 is the one the system
                     // picked.
@@ -252,7 +257,8 @@ public sealed class FtpServer
     {
         TcpListener l;
         // The check page is bound once; if that fails it stays closed until the next Start.
-        try { l = new TcpListener(IPAddress.Any, cfg.CheckPort); l.Start(4); lock (gate) check = l; }
+        // A Stop during the bind has already taken the old listener, so this one is closed here.
+        try { l = new TcpListener(IPAddress.Any, cfg.CheckPort); l.Start(4); lock (gate) { if (ct.IsCancellationRequested) { l.Stop(); return; } check = l; } }
         catch (Exception e) { Note("· หน้าเช็คมือถือเปิดไม่ได้ (พอร์ต " + cfg.CheckPort + "): " + e.Message); return; }
         Changed?.Invoke();
 

@@ -23,7 +23,7 @@ public static class PreflightRunner {
 
         // ── code
         if (rt.Studio != null && rt.Studio.Versions.MinApp.Length > 0
-            && string.CompareOrdinal(rt.AppVersion, rt.Studio.Versions.MinApp) < 0)
+            && PluginInstaller.Compare(rt.AppVersion, rt.Studio.Versions.MinApp) < 0)
             items.Add(new PfItem("app", "รุ่นโปรแกรม", $"{rt.AppVersion} · เก่ากว่าขั้นต่ำ {rt.Studio.Versions.MinApp}", PfLevel.bad,
                 "ดาวน์โหลดรุ่นใหม่จากหน้า Windows บนเว็บ แล้วติดตั้งทับ"));
         else items.Add(new PfItem("app", "รุ่นโปรแกรม", $"{rt.AppVersion} · รุ่น Windows (ทดสอบ)", PfLevel.ok, null));
@@ -170,7 +170,7 @@ public static class PreflightRunner {
                 ips.Count > 0 ? PfLevel.ok : PfLevel.warn, ips.Count > 0 ? null : "ต่อ Wi‑Fi วงเดียวกับกล้องก่อน แล้วกด ตรวจอีกครั้ง"));
         }
 
-        r.CodeReady = Lvl("code") == PfLevel.ok && Lvl("pdpa") != PfLevel.bad && Lvl("plan") != PfLevel.bad && Lvl("device") != PfLevel.bad && testUploadOk;
+        r.CodeReady = Lvl("code") != PfLevel.bad && Lvl("pdpa") != PfLevel.bad && Lvl("plan") != PfLevel.bad && Lvl("device") != PfLevel.bad && testUploadOk;
         r.CodeText = r.CodeReady ? "รหัสใช้ได้ · สตูดิโอใช้งานอยู่ · รูปทดสอบขึ้นเว็บแล้ว"
             : items.Where(i => i.Id is "code" or "pdpa" or "plan" or "device" or "testUpload")
                    .Where(i => i.Level is PfLevel.warn or PfLevel.bad)

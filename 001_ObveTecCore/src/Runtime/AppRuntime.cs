@@ -939,7 +939,7 @@ public sealed class AppRuntime
                     dev.Reason == "revoked" ? "เครื่องนี้ถูกเพิกถอนสิทธิ์ · ติดต่อแอดมิน" : $"รหัสนี้ใช้ครบ {dev.Max} เครื่องแล้ว · ให้แอดมินเพิกถอนเครื่องเก่าก่อน", null, null));
             if (s.TermsBlocked)
                 l.Add(new Banner("terms", BannerLevel.warn, "ข้อตกลงมีฉบับใหม่", $"อ่านและกดยอมรับฉบับ {s.PdpaCurrent} ก่อน โปรแกรมถึงจะส่งรูปได้", new Uri(origin + "/terms"), "อ่านข้อตกลง"));
-            if (s.Versions.MinApp.Length > 0 && string.CompareOrdinal(AppVersion, s.Versions.MinApp) < 0)
+            if (s.Versions.MinApp.Length > 0 && PluginInstaller.Compare(AppVersion, s.Versions.MinApp) < 0)
                 l.Add(new Banner("belowMin", BannerLevel.bad, "ต้องอัปเดตโปรแกรม", $"รุ่นนี้ ({AppVersion}) เก่ากว่าขั้นต่ำ ({s.Versions.MinApp}) — โหลดรุ่นใหม่", new Uri(origin + "/windows"), "โหลดรุ่นใหม่"));
             if (s.Sub is { } sub && !s.Expired)
             {

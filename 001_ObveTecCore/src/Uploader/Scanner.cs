@@ -89,7 +89,8 @@ public static class Scanner
 
                 foreach (var path in files)
                 {
-                    var fname = Path.GetFileName(path);
+                    // NFC, like the folder, so one name in two compositions is one file.
+                    var fname = Nfc(Path.GetFileName(path));
                     // Case-insensitive, so ".JPG" and ".Jpeg" are accepted.
                     var ext = Path.GetExtension(fname).ToLowerInvariant();
                     if (ext != ".jpg" && ext != ".jpeg")

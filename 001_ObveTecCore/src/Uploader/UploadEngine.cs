@@ -61,12 +61,12 @@ public sealed class UploadEngine
     /// <summary>
     /// Keys live as long as the engine, so each message appears once per key per run.
     /// </summary>
-    void LogOnce(string key, string text) { if (loggedOnce.Add(key)) log(text); }
+    void LogOnce(string key, string text) { bool first; lock (gate) first = loggedOnce.Add(key); if (first) log(text); }
     /// <summary>
     /// No hold set means no wait.
     /// </summary>
     bool Waiting(DateTime? until) => until.HasValue && Now < until.Value;
-    void NoteError(ApiError e) { lock (gate) { snap.LastError = e.Thai; snap.LastErrorCode = e.Code; } passErrors.Add(e); }
+    void NoteError(ApiError e) { lock (gate) { snap.LastError = e.Thai; snap.LastErrorCode = e.Code; passErrors.Add(e); } }
     void NoteSuccess() { lock (gate) { snap.LastSuccessAt = Now; snap.StuckSince = null; snap.LastError = ""; snap.LastErrorCode = null; } passSuccess = true; }
 
     /// นับรูปที่ยังค้างส่ง โดยไม่อัปโหลด
@@ -260,8 +260,7 @@ public sealed class UploadEngine
     void Stop(UploaderState s, ApiError e)
     {
         // The first stop of a pass wins; later errors are still noted.
-        stopState ??= s;
-        stopError ??= e;
+        lock (gate) { stopState ??= s; stopError ??= e; }
         NoteError(e);
     }
 
@@ -280,12 +279,12 @@ public sealed class UploadEngine
             case ApiCode.terms_required: Stop(UploaderState.termsRequired, e); return true;
             // Only network and server failures feed the 24-hour failure count. too_many and
             // account states do not.
-            case ApiCode.captive: Stop(UploaderState.captive, e); failures.Add(Now); return true;
-            case ApiCode.offline: Stop(UploaderState.offline, e); failures.Add(Now); return true;
-            case ApiCode.timeout: Stop(UploaderState.backoff, e); failures.Add(Now); return true;
+            case ApiCode.captive: Stop(UploaderState.captive, e); lock (gate) failures.Add(Now); return true;
+            case ApiCode.offline: Stop(UploaderState.offline, e); lock (gate) failures.Add(Now); return true;
+            case ApiCode.timeout: Stop(UploaderState.backoff, e); lock (gate) failures.Add(Now); return true;
             case ApiCode.too_many: Stop(UploaderState.backoff, e); return true;
             case ApiCode.method_not_allowed: Stop(UploaderState.webNotReady, e); return true;
-            case ApiCode.server_error: Stop(UploaderState.backoff, e); failures.Add(Now); return true;
+            case ApiCode.server_error: Stop(UploaderState.backoff, e); lock (gate) failures.Add(Now); return true;
             default: return false;
         }
     }
@@ -412,7 +411,9 @@ public sealed class UploadEngine
     /// ส่งรูปเต็ม (ถ้าต้อง) แล้วตามด้วยรูปย่อ
     async Task Pair(UploadItem it, CancellationToken ct)
     {
-        if (ct.IsCancellationRequested || stopState.HasValue || skipJobs.Contains(it.Code)) return;
+        bool skip;
+        lock (gate) skip = skipJobs.Contains(it.Code);
+        if (ct.IsCancellationRequested || stopState.HasValue || skip) return;
         bool fullOk = !it.Full;
         if (it.Full)
         {
@@ -445,7 +446,7 @@ public sealed class UploadEngine
         // JPEG files begin with FF D8 FF. Anything else is recorded as skipped and not sent.
         if (data.Length < 3 || data[0] != 0xFF || data[1] != 0xD8 || data[2] != 0xFF)
         {
-            ledger.SetSkip(it.Code, it.File, "not_jpeg", null);
+            lock (gate) ledger.SetSkip(it.Code, it.File, "not_jpeg", null);
             LogOnce("nj\t" + it.Code + "\t" + it.File.Name, "⚠ " + it.File.Name + ": ไฟล์ไม่ใช่ JPEG — ข้าม");
             return Outcome.Skipped;
         }
@@ -459,11 +460,11 @@ public sealed class UploadEngine
                 var at = Now;
                 // The thumbnail marker stays "-" so the thumbnail is still needed after the full
                 // photo.
-                ledger.SetRow(it.Code, it.File.Name, new LedgerRow(it.File.Size, it.File.MtimeKey, sum, StatusLine.Iso(at), "-"));
+                lock (gate) ledger.SetRow(it.Code, it.File.Name, new LedgerRow(it.File.Size, it.File.MtimeKey, sum, StatusLine.Iso(at), "-"));
                 NoteSuccess();
-                passUploaded++;
                 lock (gate)
                 {
+                    passUploaded++;
                     snap.UploadedSession++;
                     // The day is rolled before counting, so the first upload after midnight starts
                     // the count at 1.
@@ -485,8 +486,11 @@ public sealed class UploadEngine
 
     void MarkThumb(UploadItem it, string at)
     {
-        var row = ledger.Row(it.Code, it.File.Name) ?? new LedgerRow(it.File.Size, it.File.MtimeKey, "-", "-", "-");
-        ledger.SetRow(it.Code, it.File.Name, row with { ThumbAt = at });
+        lock (gate)
+        {
+            var row = ledger.Row(it.Code, it.File.Name) ?? new LedgerRow(it.File.Size, it.File.MtimeKey, "-", "-", "-");
+            ledger.SetRow(it.Code, it.File.Name, row with { ThumbAt = at });
+        }
     }
 
     async Task<Outcome> PutThumb(UploadItem it, bool retryFull, CancellationToken ct)
@@ -519,14 +523,14 @@ public sealed class UploadEngine
             var key = $"{it.Code}\t{it.File.Name}\t{it.File.MtimeKey}";
             // Failures are counted per file version, keyed with MtimeKey, in memory only. The
             // first two fail the item, the third marks the thumbnail skipped and resets the count.
-            int fails = thumbFails.GetValueOrDefault(key) + 1;
-            thumbFails[key] = fails;
+            int fails;
+            lock (gate) thumbFails[key] = fails = thumbFails.GetValueOrDefault(key) + 1;
             if (fails < 3)
             {
                 NoteError(new ApiError(0, ApiCode.bad_request, ""));
                 return Outcome.Failed;
             }
-            thumbFails.Remove(key);
+            lock (gate) thumbFails.Remove(key);
             LogOnce("thumb\t" + key, "⚠ ทำรูปย่อของ " + it.File.Name + " ไม่ได้ 3 ครั้ง — ข้ามรูปย่อ");
             MarkThumb(it, "skip");
             return Outcome.Skipped;
@@ -555,8 +559,11 @@ public sealed class UploadEngine
                 case ApiCode.no_full:
                     if (retryFull)
                     {
-                        ledger.SetRow(it.Code, it.File.Name, new LedgerRow(it.File.Size, it.File.MtimeKey, "-", "-", "-"));
-                        reconcileWanted.Add(it.Code);
+                        lock (gate)
+                        {
+                            ledger.SetRow(it.Code, it.File.Name, new LedgerRow(it.File.Size, it.File.MtimeKey, "-", "-", "-"));
+                            reconcileWanted.Add(it.Code);
+                        }
                         var full = await PutFull(it, ct);
                         if (full is Outcome.Uploaded or Outcome.Skipped) return await PutThumb(it, false, ct);
                         return full;
@@ -602,30 +609,30 @@ public sealed class UploadEngine
         switch (e.Code)
         {
             case ApiCode.deleted_file:
-                ledger.AddRemoved(it.Code, name);
+                lock (gate) ledger.AddRemoved(it.Code, name);
                 LogOnce("del\t" + it.Code + "\t" + name, $"· {name}: {e.Thai} — ไม่ส่งซ้ำ");
                 return Outcome.Skipped;
             case ApiCode.not_found:
                 // skipJobs makes Pair ignore the job's remaining queued items this pass.
                 // Forgetting the code makes the next pass create the event again.
-                skipJobs.Add(it.Code);
-                ledger.ForgetJob(it.Folder);
+                lock (gate) skipJobs.Add(it.Code);
+                lock (gate) ledger.ForgetJob(it.Folder);
                 LogOnce("nf\t" + it.Code, "⚠ งาน " + it.Folder + " ไม่พบบนเว็บ (อาจถูกลบ) — รอบหน้าสร้างใหม่");
                 NoteError(e);
                 return Outcome.Failed;
             case ApiCode.in_trash:
-                skipJobs.Add(it.Code);
+                lock (gate) skipJobs.Add(it.Code);
                 NoteError(e);
                 return Outcome.Failed;
             case ApiCode.closed:
-                skipJobs.Add(it.Code);
+                lock (gate) skipJobs.Add(it.Code);
                 // During the 10-minute hold the job is neither queued nor counted as pending.
-                closedUntil[it.Code] = Now.AddMinutes(10);
+                lock (gate) closedUntil[it.Code] = Now.AddMinutes(10);
                 LogOnce("closed\t" + it.Code, "⚠ " + it.Folder + ": " + e.Thai);
                 NoteError(e);
-                return Outcome.Skipped;
+                return Outcome.Failed;
             case ApiCode.studio_closing:
-                skipJobs.Add(it.Code);
+                lock (gate) skipJobs.Add(it.Code);
                 NoteError(e);
                 return Outcome.Failed;
             case ApiCode.conflict:
@@ -638,14 +645,14 @@ public sealed class UploadEngine
                 return Outcome.Failed;
             case ApiCode.bad_name:
             case ApiCode.not_jpeg:
-                ledger.SetSkip(it.Code, it.File, e.Code.ToString(), null);
+                lock (gate) ledger.SetSkip(it.Code, it.File, e.Code.ToString(), null);
                 LogOnce("bn\t" + it.Code + "\t" + name, "⚠ " + name + ": " + e.Thai);
                 NoteError(e);
                 return Outcome.Skipped;
             case ApiCode.too_large:
                 // Remembers the server's last limit for later replies that carry none.
                 if (e.LimitMB.HasValue) tooLargeMB = e.LimitMB.Value;
-                ledger.SetSkip(it.Code, it.File, "too_large", tooLargeMB);
+                lock (gate) ledger.SetSkip(it.Code, it.File, "too_large", tooLargeMB);
                 LogOnce($"tl\t{it.Code}\t{name}\t{it.File.MtimeKey}", "⚠ " + name + ": " + e.Thai);
                 NoteError(e);
                 return Outcome.Skipped;
@@ -655,7 +662,7 @@ public sealed class UploadEngine
                 // window.
                 LogOnce($"qb\t{(long)(Now - DateTime.UnixEpoch).TotalSeconds / 600L}", "⚠ " + e.Thai);
                 NoteError(e);
-                failures.Add(Now);
+                lock (gate) failures.Add(Now);
                 Stop(UploaderState.quotaBytes, e);
                 return Outcome.Failed;
             default:
