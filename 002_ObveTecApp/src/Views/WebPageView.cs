@@ -212,8 +212,14 @@ public sealed class WebView2Host : NativeControlHost
             Directory.CreateDirectory(userData);
             // Browser profile data, including the localStorage holding the key, lives in this
             // folder.
+            var h = hwnd;
             var env = await CoreWebView2Environment.CreateAsync(null, userData, null);
-            ctrl = await env.CreateCoreWebView2ControllerAsync(hwnd);
+            // Leaving the page destroys the window while these wait. Init then ends quietly, and a
+            // controller that comes too late is closed.
+            if (hwnd != h) return;
+            var c = await env.CreateCoreWebView2ControllerAsync(h);
+            if (hwnd != h) { c.Close(); return; }
+            ctrl = c;
             ctrl.DefaultBackgroundColor = System.Drawing.Color.White;
             var wv = ctrl.CoreWebView2;
             wv.Settings.AreDevToolsEnabled = false;
