@@ -58,8 +58,8 @@ internal sealed class FtpSession
                 if (OperatingSystem.IsWindows())
                 {
                     client.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveTime, 60);
-                    client.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.BlockSource, 15);
-                    client.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.DontRoute, 8);
+                    client.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveInterval, 15);
+                    client.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveRetryCount, 8);
                 }
             }
             catch { }
@@ -162,7 +162,7 @@ internal sealed class FtpSession
             {
                 case "USER": user = arg.Trim(); await Send("331 Password required"); return true;
                 case "PASS":
-                    if (user.Equals("syvenia", StringComparison.OrdinalIgnoreCase) && arg == cfg.Pass())
+                    if (user.Equals(FtpPlan.Username, StringComparison.OrdinalIgnoreCase) && arg == cfg.Pass())
                     {
                         authed = true;
                         server.SessionAuthed(remoteIp, isLocal);
@@ -363,26 +363,26 @@ public static class FtpProbe
             await c.ConnectAsync(host, port, to.Token);
             NetworkStream ns = c.GetStream();
             var rd = new StreamReader(ns, Encoding.UTF8, false, 1024, leaveOpen: true);
-            async Task<string> ut(string code)
+            async Task<string> Expect(string code)
             {
                 string? l;
                 do { l = await rd.ReadLineAsync(to.Token) ?? throw new IOException("closed"); }
                 while (l.Length >= 4 && l[3] == '-');
                 return l.StartsWith(code) ? l : throw new IOException("คำตอบ " + l);
             }
-            async Task uu(string s) => await ns.WriteAsync(Encoding.UTF8.GetBytes(s + "\r\n"), to.Token);
-            await ut("220");
-            await uu("USER " + user); await ut("331");
-            await uu("PASS " + pass);
+            async Task Send(string s) => await ns.WriteAsync(Encoding.UTF8.GetBytes(s + "\r\n"), to.Token);
+            await Expect("220");
+            await Send("USER " + user); await Expect("331");
+            await Send("PASS " + pass);
             // Only a 530 turns into the login-failed message. Any other unexpected reply falls to
             // the general catch.
-            try { await ut("230"); } catch (IOException ex) when (ex.Message.Contains("530")) { return "ล้มเหลว: ชื่อผู้ใช้/รหัสไม่ตรง"; }
-            await uu("TYPE I"); await ut("200");
+            try { await Expect("230"); } catch (IOException ex) when (ex.Message.Contains("530")) { return "ล้มเหลว: ชื่อผู้ใช้/รหัสไม่ตรง"; }
+            await Send("TYPE I"); await Expect("200");
             int dport;
             if (pasvClassic)
             {
-                await uu("PASV");
-                string r = await ut("227");
+                await Send("PASV");
+                string r = await Expect("227");
                 Match m = Regex.Match(r, @"\((\d+),(\d+),(\d+),(\d+),(\d+),(\d+)\)");
                 // Only the port is taken from the 227 reply. The data connection goes to the same
                 // host as the control connection.
@@ -390,22 +390,22 @@ public static class FtpProbe
             }
             else
             {
-                await uu("EPSV");
-                string r = await ut("229");
+                await Send("EPSV");
+                string r = await Expect("229");
                 dport = int.Parse(Regex.Match(r, @"\|\|\|(\d+)\|").Groups[1].Value);
             }
             // The data connection is opened before STOR, so the server's accept is already
             // satisfied when STOR arrives.
             using var dc = new TcpClient();
             await dc.ConnectAsync(host, dport, to.Token);
-            await uu("STOR " + name); await ut("150");
+            await Send("STOR " + name); await Expect("150");
             await dc.GetStream().WriteAsync(data, to.Token);
             await dc.GetStream().FlushAsync(to.Token);
             // Closing the data connection tells the server the file is complete, and only then
             // does it send 226.
             dc.Close();
-            string fin = await ut("226");
-            await uu("QUIT");
+            string fin = await Expect("226");
+            await Send("QUIT");
             return "สำเร็จ · " + fin;
         }
         catch (OperationCanceledException) { return "ล้มเหลว: หมดเวลารอ (ต่อไม่ถึง / ไฟร์วอลล์กั้น)"; }
