@@ -163,7 +163,7 @@ public sealed class WebApi
     // The server's error name is used only for the first 32 codes (unauthorized to
     // terms_required). The client-side codes captive, offline, timeout and unexpected cannot be
     // claimed by the server. The match is case-sensitive.
-    if (name.Length > 0 && Enum.TryParse<ApiCode>(name, out var parsed) && (int)parsed < 32) c = parsed;
+    if (name.Length > 0 && Enum.TryParse<ApiCode>(name, out var parsed) && parsed < ApiCode.oldWeb) c = parsed;
     else c = status switch { 401 => ApiCode.unauthorized, 403 or 402 => ApiCode.unexpected, 404 => ApiCode.not_found,
                             405 => ApiCode.method_not_allowed, 413 => ApiCode.too_large, 429 => ApiCode.too_many,
                             >= 500 => ApiCode.server_error, _ => ApiCode.unexpected };

@@ -14,7 +14,7 @@ public static class FtpResize
             // files on disk.
             var jpg = Thumbs.Make(src, 2048, 80);
             if (jpg == null || jpg.Length == 0) return false;
-            var th = Thumbs.Make(src, 480, 70);
+            var th = Thumbs.Make(src, Thumbs.Edge, 70);
             if (th == null || th.Length == 0) return false;
             Directory.CreateDirectory(Path.GetDirectoryName(dstThumb)!);
             Directory.CreateDirectory(Path.GetDirectoryName(dstFull)!);

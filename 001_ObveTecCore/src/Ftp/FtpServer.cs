@@ -85,7 +85,7 @@ public sealed class FtpServer
     public bool EverLoggedIn { get; private set; }
     public bool EverReceived { get; private set; }
 
-    public string Username => "syvenia";
+    public string Username => FtpPlan.Username;
     public string Password => cfg.Pass();
 
     public void ClearError() { lock (gate) { lastError = ""; errorFile = ""; activeErr = false; } Changed?.Invoke(); }
@@ -711,7 +711,7 @@ public sealed class FtpServer
         // ports is sorted ascending, so the test uses the lowest bound port.
         if (ports.Count == 0) return "ตู้รับไฟล์ยังไม่เปิด";
         // Unix seconds in the name keep repeated tests from colliding.
-        var r = await FtpProbe.Store("127.0.0.1", ports[0], Username, Password, "SYVENIA-TEST-" + (long)(Now - DateTime.UnixEpoch).TotalSeconds + ".jpg", FtpPlan.TestJpeg(), 8000);
+        var r = await FtpProbe.Store("127.0.0.1", ports[0], Username, Password, FtpPlan.TestPrefix + (long)(Now - DateTime.UnixEpoch).TotalSeconds + ".jpg", FtpPlan.TestJpeg(), 8000);
         if (r.StartsWith("สำเร็จ")) return "สำเร็จ · เครื่องนี้รับไฟล์และเขียนลงโฟลเดอร์ปลายทางได้ (ไฟล์ทดสอบถูกลบแล้ว ไม่ปนกับรูปงาน) · ต่อไปลองยิงจากกล้องจริง";
         return r;
     }

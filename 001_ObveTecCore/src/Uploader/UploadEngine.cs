@@ -503,19 +503,19 @@ public sealed class UploadEngine
             var info = new FileInfo(cached);
             // A cached thumbnail in the "thumbs" subfolder is reused if it is 1 to 409,600 bytes
             // and written no earlier than 1 s before the photo's mtime.
-            if (info.Exists && info.Length > 0 && info.Length <= 400 * 1024
+            if (info.Exists && info.Length > 0 && info.Length <= Thumbs.MaxBytes
                 && (info.LastWriteTimeUtc - DateTime.UnixEpoch).TotalSeconds >= it.File.Mtime - 1)
                 data = Read(cached);
         }
         catch { }
         if (data == null)
         {
-            data = await Task.Run(() => Thumbs.Make(it.File.Path, 480, quality), ct);
+            data = await Task.Run(() => Thumbs.Make(it.File.Path, Thumbs.Edge, quality), ct);
             // Over 400 KiB at quality 70, it is remade once at quality 50.
-            if (data != null && data.Length > 400 * 1024)
+            if (data != null && data.Length > Thumbs.MaxBytes)
             {
                 quality = 50;
-                data = await Task.Run(() => Thumbs.Make(it.File.Path, 480, 50), ct);
+                data = await Task.Run(() => Thumbs.Make(it.File.Path, Thumbs.Edge, 50), ct);
             }
         }
         if (data == null || data.Length == 0)
@@ -586,7 +586,7 @@ public sealed class UploadEngine
                     retriedLarge = true;
                     if (quality > 50)
                     {
-                        var smaller = await Task.Run(() => Thumbs.Make(it.File.Path, 480, 50), ct);
+                        var smaller = await Task.Run(() => Thumbs.Make(it.File.Path, Thumbs.Edge, 50), ct);
                         if (smaller != null && smaller.Length > 0)
                         {
                             quality = 50;
