@@ -265,7 +265,7 @@ public sealed class WebApi
   {
     // The value returned is the server's skipped flag, not whether the push succeeded; failures
     // come back as errors.
-    var r = Shape(await Send(HttpMethod.Post, "status", body: System.Text.Encoding.UTF8.GetBytes(body.ToJson()), contentType: "application/json"), j => J.B(j, "ok"));
+    var r = Shape(await Send(HttpMethod.Post, "status", body: Encoding.UTF8.GetBytes(body.ToJson()), contentType: "application/json"), j => J.B(j, "ok"));
     return r.Ok ? ApiResult<bool>.Success(J.B(r.Value, "skipped")) : ApiResult<bool>.Fail(r.Error!);
   }
 

@@ -15,7 +15,7 @@ public static class J
     public static JsonElement? O(JsonElement j, string k)
     {
         return j.ValueKind == JsonValueKind.Object && j.TryGetProperty(k, out JsonElement v)
-            && v.ValueKind == JsonValueKind.Object ? v : (JsonElement?)null;
+            && v.ValueKind == JsonValueKind.Object ? v : null;
     }
 
     public static string S(JsonElement j, string k, string d = "")
@@ -71,7 +71,7 @@ public static class J
         // 0.
         return j.ValueKind == JsonValueKind.Object && j.TryGetProperty(k, out JsonElement v)
             && v.ValueKind == JsonValueKind.Number && v.TryGetDouble(out double d) && double.IsFinite(d)
-            ? (int)d : (int?)null;
+            ? (int)d : null;
     }
 
     public static T E<T>(string s, T d) where T : struct, Enum

@@ -200,7 +200,7 @@ public static class PreflightRunner {
             }
             return Bad(e, "");
         }
-        var code = cr.Value!.Item1.Code;
+        var code = cr.Value.meta.Code;
         var name = $"preflight-{(long)(now - DateTime.UnixEpoch).TotalSeconds}.jpg";
         var data = TinyJpeg();
         var md5 = WebApi.Md5(data);

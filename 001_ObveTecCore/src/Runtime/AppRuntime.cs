@@ -761,7 +761,7 @@ public sealed class AppRuntime
             // root is older than it and the gap is at least 5 minutes. Example: tether file at
             // 10:00, newest JPEG at 9:50, now 10:12, so the result is 12. A gap under 5 minutes,
             // or JPEGs at least as new, gives null.
-            var gap = (int)(now - (uploaded > tethered ? tethered : tethered)).TotalMinutes;
+            var gap = (int)(now - tethered).TotalMinutes;
             return uploaded >= tethered ? null : (gap < 5 ? null : gap);
         }
         catch

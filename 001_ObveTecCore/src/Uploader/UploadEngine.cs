@@ -86,16 +86,16 @@ public sealed class UploadEngine
     /// ค้าง = ยังต้องส่งรูปเต็มหรือรูปย่อ (ข้ามโฟลเดอร์เสียและงานที่ปิดอยู่)
     int CountPending(List<LocalJob> scan)
     {
-        int N = 0;
+        int n = 0;
         foreach (var job in scan)
         {
             if (badFolders.Contains(job.Folder)) continue;
             var code = ledger.CodeOf(job.Folder);
             // Jobs inside a closed hold are not counted as pending.
             if (code != null && Waiting(closedUntil.GetValueOrDefault(code))) continue;
-            foreach (var f in job.Files) if (ledger.Needs(code, f) != null) N++;
+            foreach (var f in job.Files) if (ledger.Needs(code, f) != null) n++;
         }
-        return N;
+        return n;
     }
 
     public void Cancel() => cts?.Cancel();
@@ -176,9 +176,9 @@ public sealed class UploadEngine
             {
                 var need = ledger.Needs(w.Code, f);
                 if (!need.HasValue) continue;
-                // Item1 means the full photo is needed. An oversize full photo is recorded as
-                // skipped without a request, and its thumbnail is not queued either.
-                if (need.Value.Item1 && f.Size > req.MaxBytes)
+                // An oversize full photo is recorded as skipped without a request, and its
+                // thumbnail is not queued either.
+                if (need.Value.Full && f.Size > req.MaxBytes)
                 {
                     // Whole mebibytes, rounded down: 26,214,400 bytes gives 25.
                     int limit = (int)(req.MaxBytes / 1048576L);
@@ -188,7 +188,7 @@ public sealed class UploadEngine
                     NoteError(e);
                 }
                 else
-                    queue.Add((w.Code, w.Job.Folder, f, need.Value.Item1, need.Value.Item2));
+                    queue.Add((w.Code, w.Job.Folder, f, need.Value.Full, need.Value.Thumb));
             }
         }
 
