@@ -358,7 +358,7 @@ public partial class MainWindow : Window, IHost
             if (!rt.HasKey) { dot2 = "none"; line2 = "ยังไม่ได้ใส่รหัส"; }
             else if (!rt.Running)
             {
-                // A Bad banner turns the dot red. Otherwise Offline or Hotel gives a warning and
+                // A bad banner turns the dot red. Otherwise offline or captive gives a warning and
                 // every other state shows ok.
                 dot2 = worst == "bad" ? "bad" : (snap.State is UploaderState.offline or UploaderState.captive ? "warn" : "ok");
                 line2 = "หยุดส่งชั่วคราว";

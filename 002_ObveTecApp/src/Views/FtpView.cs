@@ -90,7 +90,7 @@ public sealed class FtpView : PageView
     /// <summary>
     /// Centres a number or letter inside the round badges.
     /// </summary>
-    private static TextBlock C(TextBlock t)
+    private static TextBlock Centered(TextBlock t)
     {
         t.HorizontalAlignment = HorizontalAlignment.Center;
         t.VerticalAlignment = VerticalAlignment.Center;
@@ -133,7 +133,7 @@ public sealed class FtpView : PageView
             level = "warn"; title = f.PortState == FtpPortState.busy
                 ? "เปิดพอร์ตรับรูปไม่ได้ — มีโปรแกรมอื่นใช้อยู่"
                 : "กำลังเปิดพอร์ตรับรูป…";
-            // Only PortState Taken is reported as a conflict. Any other state while not listening
+            // Only PortState busy is reported as a conflict. Any other state while not listening
             // is shown as still opening.
             hint = f.PortState == FtpPortState.busy ? "ปิดโปรแกรม FTP ตัวอื่นที่เปิดค้างไว้ · โปรแกรมลองเปิดใหม่ให้เอง ไม่ต้องกดอะไร" : "รอสักครู่";
         }
@@ -199,7 +199,7 @@ public sealed class FtpView : PageView
         if (fw == Firewall.State.ok)
             return Ui.HStack(8, Ui.Dot("ok", 8), Ui.Text("ไฟร์วอลล์ Windows เปิดช่องให้โปรแกรมแล้ว (กล้องต่อเข้าพอร์ต FTP ได้)", "tiny"));
 
-        // Blocked and NotAllowed are warnings. Any other state that is not Open is shown as info.
+        // blocked and needsAllow are warnings. Any other state that is not ok is shown as info.
         var level = fw == Firewall.State.blocked || fw == Firewall.State.needsAllow ? "warn" : "info";
         // While a check is running, the title says so whatever the state. The hint below still
         // follows the current state.
@@ -276,7 +276,7 @@ public sealed class FtpView : PageView
             var inner = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*"), ColumnSpacing = 8 };
             Control mark = ok
                 ? Ui.Mark("ok", 20)
-                : new Border { Width = 20, Height = 20, CornerRadius = new CornerRadius(10), Background = Ui.Res("Fill2"), Child = C(Ui.Text((i + 1).ToString(), null, 11, FontWeight.Bold, Ui.Res("Fg2"))) };
+                : new Border { Width = 20, Height = 20, CornerRadius = new CornerRadius(10), Background = Ui.Res("Fill2"), Child = Centered(Ui.Text((i + 1).ToString(), null, 11, FontWeight.Bold, Ui.Res("Fg2"))) };
             mark.VerticalAlignment = VerticalAlignment.Top;
             inner.Children.Add(mark);
             var t = Ui.Text(title, "h3"); Grid.SetColumn(t, 1); inner.Children.Add(t);
@@ -348,7 +348,7 @@ public sealed class FtpView : PageView
     {
         var head = Ui.HStack(8,
             new Border { Width = 22, Height = 22, CornerRadius = new CornerRadius(11), Background = Ui.Res("Accent"),
-                Child = C(Ui.Text(n.ToString(), null, 12, FontWeight.Bold, Brushes.White)) },
+                Child = Centered(Ui.Text(n.ToString(), null, 12, FontWeight.Bold, Brushes.White)) },
             Ui.Text(label, "h3"), Ui.Text(en, "tiny"));
         var val = Ui.Text(value, "mono", 20, FontWeight.Bold);
         val.TextWrapping = TextWrapping.NoWrap;
@@ -500,7 +500,7 @@ public sealed class FtpView : PageView
             {
                 Width = 36, Height = 36, CornerRadius = new CornerRadius(18),
                 Background = c.Live ? Ui.Res("Accent") : Ui.Res("Fill2"),
-                Child = C(Ui.Text(letter, null, 15, FontWeight.Bold, c.Live ? Brushes.White : Ui.Res("Fg2"))),
+                Child = Centered(Ui.Text(letter, null, 15, FontWeight.Bold, c.Live ? Brushes.White : Ui.Res("Fg2"))),
             });
 
             var col = Ui.VStack(2);

@@ -28,10 +28,10 @@ public sealed class ManualView : PageView
 
     private Control BuildEmbedded()
     {
-        var c = H.Rt.Settings.Origin;
+        var origin = H.Rt.Settings.Origin;
         // The quick links add "#faq" and "#lightroom" to this URL; these match the Anchor values
         // of the "fix" and "lightroom" topics.
-        var url = c + "/guide?os=win";
+        var url = origin + "/guide?os=win";
 
         var bar = new Grid { ColumnDefinitions = new("*,Auto"), Margin = new Thickness(20, 12, 20, 8) };
         bar.Children.Add(Ui.HStack(10, Ui.Text("คู่มือ", "h1"), Ui.Text("คู่มือสมาชิกบนเว็บ · แท็บ Windows", "muted")));
@@ -43,7 +43,7 @@ public sealed class ManualView : PageView
         Grid.SetColumn(quick, 1);
         bar.Children.Add(quick);
 
-        host = new WebView2Host(url, c, "", Path.Combine(H.Rt.Paths.AppData, "webview2"), H.OpenUrl);
+        host = new WebView2Host(url, origin, "", Path.Combine(H.Rt.Paths.AppData, "webview2"), H.OpenUrl);
         host.Failed += why =>
         {
             // The handler hands its work to the UI thread, so embedFailed and the repaint happen

@@ -24,7 +24,7 @@ public sealed class OverviewView : PageView
 
         // หัวราง: ชื่อหน้า + ว/ด/ป ไทย + เวลาอัปเดต (ไม่ซ้ำ "อะไรกำลังเกิดอยู่" — นั่นย้ายไปเส้นทางของรูปแล้ว)
         var now = H.Now;
-        // The dot turns to a warning only for Offline and WifiChanged. Other failure states still
+        // The dot turns to a warning only for offline and captive. Other failure states still
         // show "ok" here.
         var upd = Ui.HStack(6,
             Ui.Dot(sn.State is UploaderState.offline or UploaderState.captive ? "warn" : "ok"),
@@ -61,9 +61,9 @@ public sealed class OverviewView : PageView
 
         var bottom = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*"), ColumnSpacing = 14 };
         bottom.Children.Add(TodayCard(sn));
-        var act2 = ActivityCard(rt);
-        Grid.SetColumn(act2, 1);
-        bottom.Children.Add(act2);
+        var activity = ActivityCard(rt);
+        Grid.SetColumn(activity, 1);
+        bottom.Children.Add(activity);
         page.Children.Add(bottom);
 
         return page;
@@ -140,7 +140,7 @@ public sealed class OverviewView : PageView
     /// <summary>เส้นทางของรูป: Lightroom → เครื่องนี้ → คลาวด์ → แกลเลอรี · ปุ่มไปหน้าจุดตรวจ</summary>
     private Control RouteCard(UploaderSnapshot sn, DateTime now)
     {
-        const bool oo = true;                                     // ออกนอกสถานที่
+        const bool onSite = true;                                     // ออกนอกสถานที่
         var rt = H.Rt;
         var log = rt.PluginLogInfo();
         var s = rt.Studio;
@@ -264,8 +264,8 @@ public sealed class OverviewView : PageView
         host.Children.Add(stages);
 
         var sec = Ui.Section("เส้นทางของรูป", host, acc);
-        // oo is always true, so the "all fine" pill depends only on allOk.
-        return oo && allOk ? WithPill(sec, "ปกติทุกจุด", "ok") : sec;
+        // onSite is always true, so the "all fine" pill depends only on allOk.
+        return onSite && allOk ? WithPill(sec, "ปกติทุกจุด", "ok") : sec;
     }
 
     private static Border WithPill(Border section, string text, string level)
@@ -379,7 +379,7 @@ public sealed class OverviewView : PageView
     }
 
     /// <summary>รูปที่เพิ่งขึ้นคลาวด์ — รูปจริงจากโฟลเดอร์ · ล่าสุดตัวบนสุด (2 เท่า) แตะแล้วขึ้นแกลเลอรี ห้ามช่องว่าง</summary>
-    private Control RecentCard(IReadOnlyList<(string Path, DateTime At, string Kind)> recent, DateTime now, int total)
+    private Control RecentCard(IReadOnlyList<(string Path, DateTime At, string Job)> recent, DateTime now, int total)
     {
         var page = new Grid
         {
@@ -394,7 +394,7 @@ public sealed class OverviewView : PageView
         if (bigTile is Border bt)
         {
             var note = Ui.VStack(2, Ui.Text(System.IO.Path.GetFileName(big.Path), null, 14, FontWeight.SemiBold, Brushes.White),
-                Ui.Text($"ขึ้นแกลเลอรีเมื่อ {Ui.Hms(big.At)} · {Ui.Ago(big.At, now)} · {big.Kind}", null, 12, null, Brushes.White));
+                Ui.Text($"ขึ้นแกลเลอรีเมื่อ {Ui.Hms(big.At)} · {Ui.Ago(big.At, now)} · {big.Job}", null, 12, null, Brushes.White));
             note.VerticalAlignment = VerticalAlignment.Bottom; note.Margin = new Avalonia.Thickness(10);
             var chipBig = Ui.Pill("ล่าสุด", "info");
             chipBig.Background = Ui.Res("Accent"); ((chipBig.Child as TextBlock)!).Foreground = Brushes.White;
@@ -452,8 +452,7 @@ public sealed class OverviewView : PageView
         Control img = bmp != null
             ? new Avalonia.Controls.Image { Source = bmp, Stretch = Stretch.UniformToFill }
             : new Grid { Background = Ui.Res("Fill"), Children = { Ui.Icon("photo", 28, Ui.Res("Fg3"), 1.4) } };
-        var wrap = new Border { Height = h, CornerRadius = new Avalonia.CornerRadius(10), ClipToBounds = true, Background = Ui.Res("Fill"), Child = img };
-        return wrap;
+        return new Border { Height = h, CornerRadius = new Avalonia.CornerRadius(10), ClipToBounds = true, Background = Ui.Res("Fill"), Child = img };
     }
 
     private Control TodayCard(UploaderSnapshot sn)

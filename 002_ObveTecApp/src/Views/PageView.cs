@@ -41,8 +41,7 @@ public abstract class PageView : UserControl
         Control outer;
         if (Fill)
         {
-            var wrap = new Border { Padding = new Avalonia.Thickness(0), Child = inner };
-            outer = wrap;
+            outer = new Border { Padding = new Avalonia.Thickness(0), Child = inner };
         }
         else
         {
@@ -79,7 +78,7 @@ public abstract class PageView : UserControl
         // Each step is rounded to two places so sums such as 1.2 + 0.1 land on 1.3 rather than
         // 1.2999…. The scale stays between 0.85 and 1.45; for example, A− from 0.9 clamps to 0.85.
         // From 0.85, A+ gives 0.95, so 1.0 is reached again only through the percentage button.
-        var zoom = Ui.Btn("A−", () => H.Scale = Math.Max(0.85, Math.Round(H.Scale - 0.1, 2)), "sm");
+        var zoomOut = Ui.Btn("A−", () => H.Scale = Math.Max(0.85, Math.Round(H.Scale - 0.1, 2)), "sm");
         var zoomIn = Ui.Btn("A+", () => H.Scale = Math.Min(1.45, Math.Round(H.Scale + 0.1, 2)), "sm");
         // The label shows the scale as a whole percent, for example 1.1 shows "110%". Clicking it
         // resets the scale to 1.
@@ -90,7 +89,7 @@ public abstract class PageView : UserControl
             Background = Ui.Res("Fill"),
             CornerRadius = new CornerRadius(9),
             Padding = new Avalonia.Thickness(2),
-            Child = Ui.HStack(0, zoom, pct, zoomIn),
+            Child = Ui.HStack(0, zoomOut, pct, zoomIn),
             VerticalAlignment = VerticalAlignment.Top,
         };
         right2.Children.Add(pill);

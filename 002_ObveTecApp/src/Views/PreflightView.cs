@@ -139,7 +139,7 @@ public sealed class PreflightView : PageView
         grid.Children.Add(mark);
 
         var left = Ui.VStack(2, Ui.Text(it.Title, "h3"));
-        // Fix text appears only for levels that call for action. Ok and Skipped rows show just the
+        // Fix text appears only for levels that call for action. Ok and info rows show just the
         // title, even if Fix is set.
         if (!string.IsNullOrEmpty(it.Fix) && it.Level is PfLevel.bad or PfLevel.warn)
             left.Children.Add(Ui.Text(it.Fix!, "muted"));
@@ -158,9 +158,9 @@ public sealed class PreflightView : PageView
         // button.
         if (it.Id == "login" && it.Level == PfLevel.warn)
         {
-            var do_ = Ui.Btn("เปิดสวิตช์", () => H.Go("settings"), "sm");
-            left.Children.Add(do_);
-            do_.HorizontalAlignment = HorizontalAlignment.Left;
+            var turnOn = Ui.Btn("เปิดสวิตช์", () => H.Go("settings"), "sm");
+            left.Children.Add(turnOn);
+            turnOn.HorizontalAlignment = HorizontalAlignment.Left;
         }
         if (it.Id == "plugin" && it.Level == PfLevel.bad)
         {

@@ -69,12 +69,11 @@ public sealed class SendingView : PageView
         var joblist = Ui.VStack(4);
         if (jobs.Count == 0)
             joblist.Children.Add(Ui.Text("ยังไม่มีงาน (ยังไม่มีโฟลเดอร์ใน Syvenia_OUT)", "muted"));
-        foreach (var (session, id) in jobs)
+        foreach (var (session, code) in jobs)
         {
             var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto,Auto"), ColumnSpacing = 6 };
             var t = Ui.Text(session, "h3"); t.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
             row.Children.Add(t);
-            var code = id;
             var open = Ui.Btn("แกลเลอรี", () => H.OpenUrl(rt.Settings.Origin + "/e/" + code), "sm");
             Grid.SetColumn(open, 1); row.Children.Add(open);
             var copy = Ui.Btn("ก๊อปลิงก์", () => { H.Copy(rt.Settings.Origin + "/e/" + code); H.Toast("ก๊อปลิงก์แล้ว"); }, "sm");

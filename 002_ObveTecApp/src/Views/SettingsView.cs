@@ -121,10 +121,9 @@ public sealed class SettingsView : PageView
             summary.CornerRadius = new CornerRadius(12);
             summary.Padding = new Thickness(14);
             summary.BorderThickness = new Thickness(1);
-            Border b = summary;
-            b.Classes.Add(tone);
-            b.Background = Ui.Tint(tone);
-            studio.Children.Add(b);
+            summary.Classes.Add(tone);
+            summary.Background = Ui.Tint(tone);
+            studio.Children.Add(summary);
             if (st.Sub?.ContactUri != null)
             {
                 // Non-null is known from the check above. The Uri is copied to a local for the

@@ -200,7 +200,7 @@ namespace ObveTec.App.Views
             };
             // Stretch.Uniform scales the path's own bounds, not a fixed 24-unit box, so a small
             // glyph such as "check" fills the whole size.
-            var p = new Avalonia.Controls.Shapes.Path
+            return new Avalonia.Controls.Shapes.Path
             {
                 Data = Avalonia.Media.Geometry.Parse(d),
                 Stroke = stroke ?? Res("Fg"),
@@ -213,7 +213,6 @@ namespace ObveTec.App.Views
                 Stretch = Stretch.Uniform,
                 VerticalAlignment = VerticalAlignment.Center,
             };
-            return p;
         }
 
         /// <summary>ไอคอนในฟองสีอ่อน (สำหรับไทล์บนหน้าหลัก/สถานะ)</summary>

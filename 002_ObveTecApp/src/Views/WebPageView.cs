@@ -36,7 +36,6 @@ public sealed class WebPageView : PageView
         // This value combines origin, team key hash and scale, so a change in any of them gives a
         // different string.
         if (Fill) return $"embed|{H.Rt.Settings.Origin}|{H.Rt.Keys.Read()?.GetHashCode()}|{H.Scale}";
-        _ = H.Rt.Overview;
         return null;
     }
 
@@ -48,7 +47,6 @@ public sealed class WebPageView : PageView
 
         // ── โหมดสำรอง: เปิดในเบราว์เซอร์ + รายการงาน
         var ov = rt.Overview;
-        _ = H.Now;
         var col = Ui.VStack(14);
 
         var openBtn = Ui.Btn("เปิดหน้าจัดการงาน (เว็บ)", () => H.OpenUrl($"{origin}/admin"), "accent",
@@ -134,9 +132,9 @@ public sealed class WebPageView : PageView
         var thumb = new Border { Width = 64, Height = 64, CornerRadius = new CornerRadius(10), Background = Ui.Res("Fill"),
             Child = Ui.Icon("photo", 24, Ui.Res("Fg3"), 1.4), ClipToBounds = true };
         // Only the first 40 entries from RecentUploads are searched, matched by folder. With no
-        // match the default tuple has a null Item1 and the icon stays.
-        var latest = H.Rt.RecentUploads(40).FirstOrDefault(r => r.Item3 == j.Folder);
-        if (latest.Item1 != null && Ui.Thumb(latest.Item1, 160) is { } bmp)
+        // match the default tuple has a null path and the icon stays.
+        var latest = H.Rt.RecentUploads(40).FirstOrDefault(r => r.job == j.Folder);
+        if (latest.path != null && Ui.Thumb(latest.path, 160) is { } bmp)
             thumb.Child = new Image { Source = bmp, Stretch = Stretch.UniformToFill };
         grid.Children.Add(thumb);
 
